@@ -879,6 +879,39 @@ namespace AEBlogRollupWebpart
                     errorLog += "<tr><td colspan=2>" + hdr + "</td></tr>";
                 }
 
+                RenderState settings = new RenderState
+                {
+                    nbrBlogItems = nbrBlogItems, nbrItemsPerList = nbrItemsPerList, customDetailUrl = customDetailUrl,
+                    thumbnailSize = thumbnailSize, extraColumn = extraColumn, extraColumnFormat = extraColumnFormat,
+                    extraColumnPostfix = extraColumnPostfix, titleStyle = titleStyle, mySiteLink = mySiteLink,
+                    displayComments = displayComments, postListname = postListname, postBlogPage = postBlogPage,
+                    blogListname = blogListname, titleTag = titleTag, blogLayout = blogLayout, linkCategory = linkCategory,
+                    showLikes = showLikes, imageBorder = imageBorder, showAuthorPic = showAuthorPic, showBlogName = showBlogName,
+                    showAuthor = showAuthor, showComments = showComments, showPresence = showPresence, showCategory = showCategory,
+                    photoPath = photoPath, picturePath = picturePath, linkPicture = linkPicture, mySubsite = mySubsite,
+                    author = author, popupTitle = popupTitle, checkBlogAccess = checkBlogAccess, layoutTemplate = layoutTemplate,
+                    extraFields = extraFields, showRatings = showRatings, ratingTemplate = ratingTemplate, userPhoto = userPhoto,
+                    suppressDefaultPosts = suppressDefaultPosts, newFlagDays = newFlagDays, showTitle = showTitle,
+                    dateFormat = dateFormat, bodyField = bodyField, categoryLabel = categoryLabel, categoryField = categoryField,
+                    useAccountEmail = useAccountEmail, alternateImages = alternateImages, culture = culture, dateField = dateField,
+                    Owner = this, writer = writer
+                };
+                RollupContext rollup = new RollupContext
+                {
+                    Settings = settings, moreText = moreText, microBlog = microblog, hasIncludes = hasIncludes,
+                    extractImage = extractImage, detailViewPopup = detailViewPopup, more = more, blogSite = blogSite,
+                    siteCollections = siteCollections, multipleSiteCollections = multipleSiteCollections, query = query,
+                    propertyFilter = propertyFilter, dateColumns = dateColumns, defaultThumb = defaultThumb, thumbSize = thumbSize,
+                    picColumn = picColumn, catPicture = catPicture, blogdateGif = blogdateGif,
+                    usesConnectedDateFilter = usesConnectedDateFilter, pageUrl = pageUrl, Blogs = Blogs, topline = topline,
+                    includes = Includes, count = count, detailPage = detailPage, AEBLImagePath = AEBLImagePath,
+                    AEBLDetailLink = AEBLDetailLink, currentLCID = currentLCID, accountColumn = accountColumn, footer = footer,
+                    globalFooter = globalFooter, categoryNoLineBreak = categoryNoLineBreak, isListAuthor = isListAuthor,
+                    newItemURL = newItemURL, rss = rss, error = error, showDate = showDate, showTimeDelta = showTimeDelta,
+                    datePrefix = datePrefix, ratingStarActi = ratingStarActi, ratingStarVoid = ratingStarVoid,
+                    hasCksMappings = hasCksMappings, cksMappings = cksMappings, rows = rows, rowDates = rowDates,
+                    blogDivs = blogDivs, blogTits = blogTits, dataView = dataView
+                };
                 foreach(string siteEntry in siteCollections)
                 {
 
@@ -1036,144 +1069,22 @@ namespace AEBlogRollupWebpart
                         if (rowLimit > 0) query.RowLimit = rowLimit;
                         if(string.IsNullOrEmpty(categoryField)) 
                             categoryField = catLookupField;
+                        settings.categoryField = categoryField;
                         SPSecurity.RunWithElevatedPrivileges(delegate()
                         {
-                            SPSite site = SPContext.Current.Site;
-                            if (!string.IsNullOrEmpty(blogSite)) site = new SPSite(siteCollection);
-                            using (SPWeb currentWeb = site.OpenWeb())
-                            {
-                                try
-                                {
-                                    currentWeb.AllowUnsafeUpdates = true;
-
-                                    // which site are we actually looking at
-                                    {
-                                        string sqlUrl = SPContext.Current.Site.Url;
-                                        if (trace) debugLog += "<li>SQL Collection URL=" + sqlUrl;
-                                        string website = "/";
-                                        if (!String.IsNullOrEmpty(blogSite))
-                                        {
-                                            query.Webs = "<Webs Scope=\"Recursive\"/>";
-                                            website = site.ServerRelativeUrl;
-                                            if (website != "/") website += "/";
-                                            if (trace) debugLog += "<li>Auto Site Collection Relative=" + website;
-                                            if (!siteCollection.StartsWith("/"))
-                                                query.WebUrl = currentWeb.Url + "/" + siteCollection;
-                                            else
-                                                query.WebUrl = currentWeb.Url + siteCollection;
-                                        }
-
-                                        if (trace) debugLog += "<li>SPSiteQuery:" + query.RowLimit;
-                                        SPSiteDataQuery spSiteDataQuery = new SPSiteDataQuery();
-                                        if (trace) debugLog += "<li>Web=" + query.WebUrl;
-                                        spSiteDataQuery.Webs = query.Webs;
-                                        spSiteDataQuery.WebUrl = query.WebUrl;
-                                        spSiteDataQuery.Lists = query.Lists;
-                                        spSiteDataQuery.Query = query.Query;
-                                        spSiteDataQuery.ViewFields = query.ViewFields;
-                                        spSiteDataQuery.RowLimit = query.RowLimit;
-                                        DataTable dt = currentWeb.GetSiteData(spSiteDataQuery);
-
-                                        for (int rc = 0; rc < dt.Rows.Count; rc++)
-                                        {
-
-                                            SPListItem lix = null;
-                                            string uniqid = rc.ToString("D4");
-                                            DateTime mDate = (DateTime)dt.Rows[rc][dateField];
-                                            errorLog = addRow(errorLog, "", uniqid, // filled later ClientID
-                                                   newFlagDays,
-                                                   linkCategory,
-                                                   blogLayout,
-                                                   imageBorder,
-                                                   topline,
-                                                   layoutTemplate,
-                                                   showCategory,
-                                                   showAuthors,
-                                                   authorColumn,
-                                                   categoryLabel,
-                                                   categoryField,
-                                                   showAuthorPic,
-                                                   showAuthor,
-                                                   showBlogName,
-                                                   showComments,
-                                                   userExtraField,
-                                                   postListname,
-                                                   postBlogPage,
-                                                   detailPage,
-                                                   showLikes,
-                                                   showRatings,
-                                                   ratingTemplate,
-                                                   showPresence,
-                                                   defaultThumb,
-                                                   linkPicture,
-                                                   alternateImages,
-                                                   blogdateGif,
-                                                   picColumn,
-                                                   picturePath,
-                                                   sqlUrl,
-                                                   ref rows,
-                                                   ref rowDates,
-                                                   useAccountEmail,
-                                                   uniqid,
-                                                   accountColumn,
-                                                   showDate,
-                                                   showTimeDelta,
-                                                   mDate,
-                                                   dateFormat,
-                                                   datePrefix,
-                                                   microblog,
-                                                   extractImage,
-                                                   thumbSize,
-                                                   mySiteLink,
-                                                   siteCollection,
-                                                   photoPath,
-                                                   author,
-                                                   noPostsText,
-                                                   (showDate || !showUserPhotos) && _MaxPersonas > 1,
-                                                   webImageSize,
-                                                   ref cardContents,
-                                                   cards,
-                                                   imagePath,
-                                                   extraColumn,
-                                                   extraColumnFormat,
-                                                   extraColumnPostfix,
-                                                   ref rowCount,
-                                                   checkBlogAccess,
-                                                   ref blogdata,
-                                                   dataView,
-                                                   rc,
-                                                   customDetailUrl,
-                                                   ratingStarActi,
-                                                   ratingStarVoid,
-                                                   AEBLImagePath,
-                                                   AEBLDetailLink,
-                                                   dt.Rows[rc]["GUID"].ToString(),
-                                                   rollupSite,
-                                                   hasCksMappings,
-                                                   cksMappings,
-                                                   lix);
-                                            count++;
-                                        }
-                                    }
-                                    currentWeb.AllowUnsafeUpdates = false;
-                                }
-                                catch (Exception ex)
-                                {
-                                    if (blogSite == site.Url)
-                                        errorLog = "Error fetching Query Data from " + SPContext.Current.Site.Url + ":\n" + ex.Message;
-                                    else
-                                        errorLog = "Error fetching Query Data from " + SPContext.Current.Site.Url + " >> " + blogSite + ":\n" 
-                                            + ex.Message + ex.StackTrace;
-                                }
-                            }
+                            new ElevatedRollup { State = rollup, Settings = settings, siteCollection = siteCollection, extraCatCheck = extraCatCheck }.LoadRollup();
                         });
-                        if (!string.IsNullOrEmpty(blogSite)) mySite.Dispose();
+                        if (!string.IsNullOrEmpty(blogSite)) rollup.mySite.Dispose();
 
 
                     }
 
                 }
-
+                count = rollup.count;
+                rss = rollup.rss;
+                error = rollup.error;
+                isListAuthor = rollup.isListAuthor;
+                newItemURL = rollup.newItemURL;
 
                 
                 if (multipleSiteCollections)

@@ -1,0 +1,72 @@
+// Stand-in for SharePoint's page controls (Microsoft.SharePoint.WebControls and .WebPartPages):
+// the form context, stylesheet registration and the web part zone that hosts parts on a page.
+// See README.
+using System;
+using System.Reflection;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using System.Web.UI.WebControls;
+using System.Web.UI.WebControls.WebParts;
+
+namespace Microsoft.SharePoint.WebControls
+{
+    public enum SPControlMode { Invalid, Display, Edit, New }
+
+    public sealed class SPFormContext
+    {
+        public SPControlMode FormMode { get; set; }
+    }
+
+    public sealed class CssRegistration
+    {
+        // Adds the stylesheet to the page's head once, however often it is registered.
+        public static void Register(string name)
+        {
+            HttpContext context = HttpContext.Current;
+            Page page = context == null ? null : context.Handler as Page;
+            if (page == null || page.Header == null || context.Items["CssRegistration:" + name] != null) return;
+            context.Items["CssRegistration:" + name] = name;
+            HtmlLink link = new HtmlLink { Href = name };
+            link.Attributes["rel"] = "stylesheet";
+            link.Attributes["type"] = "text/css";
+            page.Header.Controls.Add(link);
+        }
+    }
+}
+
+namespace Microsoft.SharePoint.WebPartPages
+{
+    // Hosts the web parts declared inside it as its child controls. Mono's WebPart can't render
+    // itself (PLATFORM.md), so the zone writes each part's cell and wrapper and calls the part's
+    // RenderContents.
+    [ParseChildren(false)]
+    public class WebPartZone : Control
+    {
+        private static readonly MethodInfo renderContents =
+            typeof(WebControl).GetMethod("RenderContents", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        protected override void Render(HtmlTextWriter writer)
+        {
+            foreach (Control control in Controls)
+            {
+                WebPart part = control as WebPart;
+                if (part == null || !part.Visible)
+                {
+                    control.RenderControl(writer);
+                    continue;
+                }
+                writer.Write("<div id=\"MSOZoneCell_WebPart" + part.ClientID + "\">");
+                writer.Write("<div id=\"" + part.ClientID + "\" class=\"" + HttpUtility.HtmlAttributeEncode(part.CssClass) + "\">");
+                renderContents.Invoke(part, new object[] { writer });
+                writer.Write("</div></div>");
+            }
+        }
+    }
+}
+
+namespace Microsoft.SharePoint.Navigation
+{
+    // SharePoint's navigation namespace, which the part imports; nothing in it is called.
+    internal static class NamespaceMarker { }
+}
