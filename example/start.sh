@@ -10,11 +10,9 @@ out="$here/../src/bin/Release/net48"
 mkdir -p "$here/bin" "$here/_layouts/15/images" "$here/_layouts/images"
 cp "$out/AEBlogRollupWebpart.dll" "$out/Microsoft.SharePoint.dll" "$here/bin/"
 # The product's layouts and images folders, under /_layouts/15/ (and /_layouts/ for version 14).
-if [ -d "$here/../src/Layouts" ]; then cp -r "$here/../src/Layouts/." "$here/_layouts/15/"; fi
-if [ -d "$here/../src/Images" ]; then
-  cp -r "$here/../src/Images/." "$here/_layouts/15/images/"
-  cp -r "$here/../src/Images/." "$here/_layouts/images/"
-fi
+if [ -d "$out/Layouts" ]; then cp -r "$out/Layouts/." "$here/_layouts/15/"; fi
+cp -r "$out/Images/." "$here/_layouts/15/images/"
+cp -r "$out/Images/." "$here/_layouts/images/"
 run=$(mktemp -d)
 cat > "$run/nginx.conf" <<CONF
 daemon off;

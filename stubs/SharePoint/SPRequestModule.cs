@@ -1,5 +1,8 @@
-// Stand-in for SharePoint's request module (Microsoft.SharePoint.ApplicationRuntime). See README.
+// Stand-in for SharePoint's request module (Microsoft.SharePoint.ApplicationRuntime), which also
+// answers for the SharePoint files under /_layouts that the part links to. See README.
 using System;
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Web;
 
@@ -10,14 +13,43 @@ namespace Microsoft.SharePoint.ApplicationRuntime
     // for a rooted path.
     public sealed class SPRequestModule : IHttpModule
     {
+        // A blank 1x1 GIF: SharePoint's own images are not part of the stand-in.
+        private static readonly byte[] BlankImage = Convert.FromBase64String("R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAICRAEAOw==");
+
         public void Init(HttpApplication application)
         {
             application.BeginRequest += delegate
             {
-                object worker = ((IServiceProvider)application.Context).GetService(typeof(HttpWorkerRequest));
+                HttpContext context = application.Context;
+                object worker = ((IServiceProvider)context).GetService(typeof(HttpWorkerRequest));
                 EventInfo mapPath = worker == null ? null : worker.GetType().GetEvent("MapPathEvent");
                 if (mapPath != null) mapPath.AddEventHandler(worker, Delegate.CreateDelegate(mapPath.EventHandlerType, typeof(SPRequestModule).GetMethod("MapWindowsPath")));
+
+                string path = context.Request.Path.ToLowerInvariant();
+                if (!path.StartsWith("/_layouts/")) return;
+                if (path.EndsWith("/userphoto.aspx"))
+                {
+                    // The user's picture, found by e-mail, account or login.
+                    string name = context.Request.QueryString["accountname"] ?? "";
+                    SPListItem user = SPContext.Current.Web.SiteUserInfoList.Items.FirstOrDefault(u =>
+                        new[] { "EMail", "Account", "Name" }.Any(f => string.Equals(u.Raw(f), name, StringComparison.OrdinalIgnoreCase)));
+                    string picture = user == null ? null : user.Raw("Picture");
+                    if (!string.IsNullOrEmpty(picture)) context.Response.Redirect(picture.Split(',')[0], false);
+                    else WriteBlankImage(context);
+                    application.CompleteRequest();
+                }
+                else if (new[] { ".gif", ".png", ".jpg" }.Any(path.EndsWith) && !File.Exists(context.Request.PhysicalPath))
+                {
+                    WriteBlankImage(context);
+                    application.CompleteRequest();
+                }
             };
+        }
+
+        private static void WriteBlankImage(HttpContext context)
+        {
+            context.Response.ContentType = "image/gif";
+            context.Response.OutputStream.Write(BlankImage, 0, BlankImage.Length);
         }
 
         public static void MapWindowsPath(object sender, EventArgs e)

@@ -26,7 +26,7 @@ namespace AEBlogRollupWebpart.Tests
         public static string Post(int id, double daysAgo, string title, string attributes = "", string body = null)
         {
             body = body ?? string.Join(" ", Enumerable.Range(1, 40).Select(i => "w" + i));
-            return "<Item ID='" + id + "' Author='1' PublishedDate='" + DateTime.UtcNow.AddDays(-daysAgo).ToString("yyyy-MM-dd HH:mm:ss") +
+            return "<Item ID='" + id + (attributes.Contains("Author=") ? "" : "' Author='1") + "' PublishedDate='" + DateTime.UtcNow.AddDays(-daysAgo).ToString("yyyy-MM-dd HH:mm:ss") +
                 "' " + attributes + "><Title>" + title + "</Title><Body><![CDATA[" + body + "]]></Body></Item>";
         }
 
