@@ -576,17 +576,7 @@ namespace AEBlogRollupWebpart
                         blogSite = blogSite.Replace("*", "");
                         SPSecurity.RunWithElevatedPrivileges(delegate ()
                         {
-                            using (SPSite s = new SPSite(blogSite))
-                            {
-                                using (mySite = s.OpenWeb())
-                                {
-                                    SPSiteCollection col = mySite.Site.WebApplication.Sites;
-                                    foreach (SPSite sc in col)
-                                    {
-                                        siteCollections.Add(sc.ServerRelativeUrl);
-                                    }
-                                }
-                            }
+                            new RollupContext { Settings = new RenderState { Owner = this }, blogSite = blogSite, siteCollections = siteCollections }.FindSiteCollections();
                         });
                     }
                     else

@@ -52,8 +52,12 @@ namespace Microsoft.SharePoint
             return DoesUserHavePermissions(ParentWeb.CurrentUser, permissionMask);
         }
 
+        // A list with unique permissions ("Members", logins separated by ';') grants the user's
+        // permissions only to its members.
         public bool DoesUserHavePermissions(SPUser user, SPBasePermissions permissionMask)
         {
+            string members = (string)Element.Attribute("Members");
+            if (members != null && user != SPUser.SystemAccount && !members.Split(';').Contains(user.LoginName)) return false;
             return (user.Permissions & permissionMask) == permissionMask;
         }
     }

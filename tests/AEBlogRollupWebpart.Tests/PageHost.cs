@@ -24,7 +24,7 @@ namespace AEBlogRollupWebpart.Tests
             Deploy("Layouts", Path.Combine(siteDir, "_layouts", "15"));
             File.WriteAllText(Path.Combine(siteDir, "web.config"),
                 "<configuration><appSettings><add key='SPFarmData' value='~/farm.xml'/></appSettings>" +
-                "<system.web><compilation debug='true'/><customErrors mode='Off'/><httpModules><add name='SPRequestModule' " +
+                "<system.web><compilation debug='true'/><customErrors mode='Off'/><pages validateRequest='false' enableEventValidation='false'/><httpModules><add name='SPRequestModule' " +
                 "type='Microsoft.SharePoint.ApplicationRuntime.SPRequestModule, Microsoft.SharePoint'/></httpModules></system.web></configuration>");
             Farm = farmXml;
             runner = (Runner)ApplicationHost.CreateApplicationHost(typeof(Runner), "/", siteDir);
@@ -54,9 +54,10 @@ namespace AEBlogRollupWebpart.Tests
             return Send(PageFor(partAttributes), query, form).Body;
         }
 
-        public string PageFor(string partAttributes)
+        public string PageFor(string partAttributes, string folder = "")
         {
-            string page = "p" + Math.Abs((partAttributes ?? "").GetHashCode()) + ".aspx";
+            string page = folder + "p" + Math.Abs((partAttributes ?? "").GetHashCode()) + ".aspx";
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(siteDir, page)));
             File.WriteAllText(Path.Combine(siteDir, page),
                 "<%@ Page Language='C#' %>" +
                 "<%@ Register TagPrefix='WPP' Namespace='Microsoft.SharePoint.WebPartPages' Assembly='Microsoft.SharePoint' %>" +
@@ -65,6 +66,19 @@ namespace AEBlogRollupWebpart.Tests
                 "<WPP:WebPartZone ID='Zone1' runat='server'><AE:AEBlogRollup ID='g_1' runat='server' " + partAttributes + " /></WPP:WebPartZone>" +
                 "</form></body></html>");
             return page;
+        }
+
+        // Posts the page back as a browser does when the control with the given UniqueID is clicked.
+        public string Click(string page, string html, string target)
+        {
+            string form = "__EVENTTARGET=" + HttpUtility.UrlEncode(target) + "&__EVENTARGUMENT=";
+            foreach (System.Text.RegularExpressions.Match input in System.Text.RegularExpressions.Regex.Matches(html, "<input type=\"hidden\"[^>]*>"))
+            {
+                string name = System.Text.RegularExpressions.Regex.Match(input.Value, "name=\"([^\"]*)\"").Groups[1].Value;
+                string value = System.Text.RegularExpressions.Regex.Match(input.Value, "value=\"([^\"]*)\"").Groups[1].Value;
+                if (!name.StartsWith("__EVENT")) form += "&" + HttpUtility.UrlEncode(name) + "=" + HttpUtility.UrlEncode(HttpUtility.HtmlDecode(value));
+            }
+            return Send(page, "", form).Body;
         }
 
         public Response Send(string path, string query = "", string form = null)
