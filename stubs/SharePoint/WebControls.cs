@@ -2,7 +2,9 @@
 // the form context, stylesheet registration and the web part zone that hosts parts on a page.
 // See README.
 using System;
+using System.IO;
 using System.Reflection;
+using System.Threading;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
@@ -38,8 +40,8 @@ namespace Microsoft.SharePoint.WebControls
 namespace Microsoft.SharePoint.WebPartPages
 {
     // Hosts the web parts declared inside it as its child controls. Mono's WebPart can't render
-    // itself (PLATFORM.md), so the zone writes each part's cell and wrapper and calls the part's
-    // RenderContents.
+    // itself (PLATFORM.md), so the zone writes each part's cell, title and wrapper and calls the
+    // part's RenderContents.
     [ParseChildren(false)]
     public class WebPartZone : Control
     {
@@ -57,8 +59,25 @@ namespace Microsoft.SharePoint.WebPartPages
                     continue;
                 }
                 writer.Write("<div id=\"MSOZoneCell_WebPart" + part.ClientID + "\">");
+                if (!string.IsNullOrEmpty(part.Title))
+                {
+                    string title = HttpUtility.HtmlEncode(part.Title);
+                    if (!string.IsNullOrEmpty(part.TitleUrl)) title = "<a href=\"" + HttpUtility.HtmlAttributeEncode(part.TitleUrl) + "\">" + title + "</a>";
+                    writer.Write("<h2 class=\"ms-webpart-titleText\">" + title + "</h2>");
+                }
                 writer.Write("<div id=\"" + part.ClientID + "\" class=\"" + HttpUtility.HtmlAttributeEncode(part.CssClass) + "\">");
-                renderContents.Invoke(part, new object[] { writer });
+                using (StringWriter contents = new StringWriter())
+                {
+                    renderContents.Invoke(part, new object[] { new HtmlTextWriter(contents) });
+                    // A part that ended the response (Response.End) has written all it means to:
+                    // Mono lets the aborted render go on, so the zone ends the response again.
+                    if ((Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) != 0)
+                    {
+                        Thread.ResetAbort();
+                        HttpContext.Current.Response.End();
+                    }
+                    writer.Write(contents.ToString());
+                }
                 writer.Write("</div></div>");
             }
         }

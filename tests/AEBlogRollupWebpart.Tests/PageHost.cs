@@ -132,6 +132,13 @@ namespace AEBlogRollupWebpart.Tests
 
             public override string GetFilePathTranslated() { return Path.Combine(HttpRuntime.AppDomainAppPath, path); }
 
+            // Windows paths such as "~\_layouts" map below the site, as the host's request module
+            // maps them under the FastCGI server.
+            public override string MapPath(string virtualPath)
+            {
+                return virtualPath.Contains("\\") ? HttpRuntime.AppDomainAppPath + virtualPath.TrimStart('/') : base.MapPath(virtualPath);
+            }
+
             public override string GetHttpVerbName() { return body == null ? "GET" : "POST"; }
 
             public override byte[] GetPreloadedEntityBody() { return body; }
