@@ -2,7 +2,9 @@
 // the form context, stylesheet registration and the web part zone that hosts parts on a page.
 // See README.
 using System;
+using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Web;
@@ -80,6 +82,49 @@ namespace Microsoft.SharePoint.WebPartPages
                 }
                 writer.Write("</div></div>");
             }
+            // In edit mode the tool pane shows each part's editor parts.
+            if (SPContext.Current.FormContext.FormMode != WebControls.SPControlMode.Edit) return;
+            foreach (WebPart part in Controls.OfType<WebPart>())
+            {
+                writer.Write("<div class=\"ms-ToolPaneOuter\" id=\"ToolPane_" + part.ClientID + "\">");
+                foreach (EditorPart editor in (EditorPartCollection)part.GetType().GetMethod("CreateEditorParts").Invoke(part, null))
+                {
+                    writer.Write("<div class=\"ms-TPBody\">");
+                    renderContents.Invoke(editor, new object[] { writer });
+                    writer.Write("</div>");
+                }
+                writer.Write("</div>");
+            }
+        }
+
+        // Connects each field provider among the zone's parts to each part's consumer connection
+        // point, as WebPartManager would.
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+            foreach (IWebPartField provider in Controls.OfType<IWebPartField>())
+                foreach (WebPart consumer in Controls.OfType<WebPart>())
+                    foreach (MethodInfo method in consumer.GetType().GetMethods())
+                        if (method.GetCustomAttributes(false).Any(a => a.GetType().Name == "ConnectionConsumerAttribute")
+                            && method.GetParameters().Select(p => p.ParameterType).SequenceEqual(new[] { typeof(IWebPartField) }))
+                            method.Invoke(consumer, new object[] { provider });
+        }
+    }
+
+    // Stand-in for SharePoint's query string filter web part: it provides the value of one
+    // query string parameter as a field.
+    public class QueryStringFilterWebPart : WebPart, IWebPartField
+    {
+        public string QueryStringParameterName { get; set; }
+
+        public PropertyDescriptor Schema
+        {
+            get { return TypeDescriptor.GetProperties(this)["QueryStringParameterName"]; }
+        }
+
+        public void GetFieldValue(FieldCallback callback)
+        {
+            callback(Context.Request.QueryString[QueryStringParameterName]);
         }
     }
 }

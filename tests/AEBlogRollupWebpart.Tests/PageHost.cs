@@ -12,7 +12,7 @@ namespace AEBlogRollupWebpart.Tests
         private readonly string siteDir;
         private readonly Runner runner;
 
-        public PageHost(string farmXml)
+        public PageHost(string farmXml, string appSettings = "")
         {
             siteDir = Path.Combine(Path.GetTempPath(), "aebl-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(siteDir, "bin"));
@@ -23,7 +23,7 @@ namespace AEBlogRollupWebpart.Tests
             Deploy("Images", Path.Combine(siteDir, "_layouts", "images"));
             Deploy("Layouts", Path.Combine(siteDir, "_layouts", "15"));
             File.WriteAllText(Path.Combine(siteDir, "web.config"),
-                "<configuration><appSettings><add key='SPFarmData' value='~/farm.xml'/></appSettings>" +
+                "<configuration><appSettings><add key='SPFarmData' value='~/farm.xml'/>" + appSettings + "</appSettings>" +
                 "<system.web><compilation debug='true'/><customErrors mode='Off'/><pages validateRequest='false' enableEventValidation='false'/><httpModules><add name='SPRequestModule' " +
                 "type='Microsoft.SharePoint.ApplicationRuntime.SPRequestModule, Microsoft.SharePoint'/></httpModules></system.web></configuration>");
             Farm = farmXml;
@@ -47,6 +47,8 @@ namespace AEBlogRollupWebpart.Tests
 
         public string LayoutsFolder { get { return Path.Combine(siteDir, "_layouts"); } }
 
+        public string FeatureFolder { get { return Path.Combine(siteDir, "Features", "AEBlogRollupWebpart"); } }
+
         // Requests a page that holds the part, with the given attributes, in a web part zone; with a
         // form body, the request posts it back.
         public string Render(string partAttributes, string query = "", string form = null)
@@ -54,16 +56,18 @@ namespace AEBlogRollupWebpart.Tests
             return Send(PageFor(partAttributes), query, form).Body;
         }
 
-        public string PageFor(string partAttributes, string folder = "")
+        // Other parts may stand before the rollup in the zone, and the page may run code of its own.
+        public string PageFor(string partAttributes, string folder = "", string otherParts = "", string pageCode = "")
         {
-            string page = folder + "p" + Math.Abs((partAttributes ?? "").GetHashCode()) + ".aspx";
+            string page = folder + "p" + Math.Abs((partAttributes + otherParts + pageCode).GetHashCode()) + ".aspx";
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(siteDir, page)));
             File.WriteAllText(Path.Combine(siteDir, page),
                 "<%@ Page Language='C#' %>" +
                 "<%@ Register TagPrefix='WPP' Namespace='Microsoft.SharePoint.WebPartPages' Assembly='Microsoft.SharePoint' %>" +
                 "<%@ Register TagPrefix='AE' Namespace='AEBlogRollupWebpart' Assembly='AEBlogRollupWebpart' %>" +
+                "<script runat='server'>" + pageCode + "</script>" +
                 "<html><head runat='server'><title>t</title></head><body><form id='f' runat='server'>" +
-                "<WPP:WebPartZone ID='Zone1' runat='server'><AE:AEBlogRollup ID='g_1' runat='server' " + partAttributes + " /></WPP:WebPartZone>" +
+                "<WPP:WebPartZone ID='Zone1' runat='server'>" + otherParts + "<AE:AEBlogRollup ID='g_1' runat='server' " + partAttributes + " /></WPP:WebPartZone>" +
                 "</form></body></html>");
             return page;
         }
