@@ -31,7 +31,7 @@ namespace Microsoft.SharePoint
         public string ParentWebUrl { get { return ParentWeb.ServerRelativeUrl; } }
         public Guid ID { get { return FarmData.IdOf(Element, ParentWeb.ServerRelativeUrl + "/" + Title); } }
         public string Title { get { return (string)Element.Attribute("Title"); } }
-        public int BaseTemplate { get { return (int?)Element.Attribute("Template") ?? 100; } }
+        internal int BaseTemplate { get { return (int?)Element.Attribute("Template") ?? 100; } }
         internal string RootFolderUrl { get { return (string)Element.Attribute("Url") ?? "Lists/" + Title; } }
 
         public SPListItemCollection Items { get { return new SPListItemCollection(itemElements.Select(i => new SPListItem(this, i))); } }
@@ -131,7 +131,7 @@ namespace Microsoft.SharePoint
             Element = element;
         }
 
-        public SPList ParentList { get; private set; }
+        internal SPList ParentList { get; private set; }
         public int ID { get { return (int)Element.Attribute("ID"); } }
         public string Title { get { return Raw("Title"); } }
         public SPFieldCollection Fields { get { return ParentList.Fields; } }
@@ -195,19 +195,17 @@ namespace Microsoft.SharePoint
 
     public class SPField
     {
-        internal SPField(string internalName, SPFieldType type)
+        internal SPField(SPFieldType type)
         {
-            InternalName = internalName;
             Type = type;
         }
 
-        public string InternalName { get; private set; }
         public SPFieldType Type { get; private set; }
     }
 
     public sealed class SPFieldLookup : SPField
     {
-        internal SPFieldLookup(string internalName, string lookupList, bool multiple) : base(internalName, SPFieldType.Lookup)
+        internal SPFieldLookup(string lookupList, bool multiple) : base(SPFieldType.Lookup)
         {
             LookupList = lookupList;
             AllowMultipleValues = multiple;
@@ -215,7 +213,7 @@ namespace Microsoft.SharePoint
 
         // The ID of the list the values come from, as "{guid}".
         public string LookupList { get; private set; }
-        public bool AllowMultipleValues { get; private set; }
+        internal bool AllowMultipleValues { get; private set; }
     }
 
     public sealed class SPFieldCollection
@@ -245,8 +243,8 @@ namespace Microsoft.SharePoint
                 }
             }
             if (type.StartsWith("Lookup"))
-                return new SPFieldLookup(strName, list.ParentWeb.Lists[lookupList].ID.ToString("B"), type == "LookupMulti");
-            return new SPField(strName, (SPFieldType)Enum.Parse(typeof(SPFieldType), type));
+                return new SPFieldLookup(list.ParentWeb.Lists[lookupList].ID.ToString("B"), type == "LookupMulti");
+            return new SPField((SPFieldType)Enum.Parse(typeof(SPFieldType), type));
         }
     }
 

@@ -82,9 +82,8 @@ namespace Microsoft.SharePoint
             if (Element == null) throw new FileNotFoundException("The site " + requestUrl + " could not be found in the Web application.");
         }
 
-        public string ServerRelativeUrl { get { return (string)Element.Attribute("Url"); } }
+        internal string ServerRelativeUrl { get { return (string)Element.Attribute("Url"); } }
         public string Url { get { return FarmData.Origin + ServerRelativeUrl.TrimEnd('/'); } }
-        public SPWebApplication WebApplication { get { return new SPWebApplication(); } }
 
         internal IEnumerable<XElement> AllWebs { get { return Element.Descendants("Web"); } }
 
@@ -121,13 +120,12 @@ namespace Microsoft.SharePoint
         }
 
         public SPSite Site { get; private set; }
-        public Guid ID { get { return FarmData.IdOf(Element, ServerRelativeUrl); } }
-        public string ServerRelativeUrl { get { return PathOf(Site, Element); } }
+        internal Guid ID { get { return FarmData.IdOf(Element, ServerRelativeUrl); } }
+        internal string ServerRelativeUrl { get { return PathOf(Site, Element); } }
         public string Url { get { return FarmData.Origin + ServerRelativeUrl.TrimEnd('/'); } }
         public string Title { get { return (string)Element.Attribute("Title"); } }
         public uint Language { get { return (uint?)Element.Attribute("Language") ?? 1033; } }
         public string SiteLogoUrl { get { return (string)Element.Attribute("Logo") ?? ""; } }
-        public bool AllowUnsafeUpdates { get; set; }
         public SPRegionalSettings RegionalSettings { get { return new SPRegionalSettings((string)Element.Attribute("TimeZone")); } }
 
         public SPListCollection Lists
@@ -161,14 +159,13 @@ namespace Microsoft.SharePoint
             throw new FileNotFoundException("The list " + strUrl + " does not exist.");
         }
 
-        // Webs in the query's scope: this web alone, the whole site collection, or the web at
-        // WebUrl (this web when unset) with everything below it.
-        internal IEnumerable<SPWeb> WebsInScope(string scope, string webUrl)
+        // Webs in the query's scope: this web alone, the whole site collection, or this web with
+        // everything below it.
+        internal IEnumerable<SPWeb> WebsInScope(string scope)
         {
             if (scope == "SiteCollection") return Site.AllWebs.Select(w => new SPWeb(Site, w));
             if (scope != "Recursive") return new[] { this };
-            string root = string.IsNullOrEmpty(webUrl) ? ServerRelativeUrl : FarmData.PathOf(webUrl);
-            return Site.AllWebs.Select(w => new SPWeb(Site, w)).Where(w => FarmData.IsUnder(w.ServerRelativeUrl, root));
+            return Site.AllWebs.Select(w => new SPWeb(Site, w)).Where(w => FarmData.IsUnder(w.ServerRelativeUrl, ServerRelativeUrl));
         }
 
         public DataTable GetSiteData(SPSiteDataQuery query)
@@ -211,7 +208,7 @@ namespace Microsoft.SharePoint
         internal SPUser(XElement element) { this.element = element; }
 
         public int ID { get { return (int?)element.Attribute("ID") ?? 0; } }
-        public string Name { get { return (string)element.Attribute("Title"); } }
+        internal string Name { get { return (string)element.Attribute("Title"); } }
         public string LoginName { get { return (string)element.Attribute("Name"); } }
         public string Email { get { return (string)element.Attribute("EMail") ?? ""; } }
 

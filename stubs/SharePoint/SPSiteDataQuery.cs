@@ -13,7 +13,6 @@ namespace Microsoft.SharePoint
     {
         public string Lists { get; set; }
         public string Webs { get; set; }
-        public string WebUrl { get; set; }
         public string Query { get; set; }
         public string ViewFields { get; set; }
         public uint RowLimit { get; set; }
@@ -31,7 +30,7 @@ namespace Microsoft.SharePoint
             HashSet<Guid> listIds = new HashSet<Guid>(lists.Elements("List").Select(l => new Guid((string)l.Attribute("ID"))));
 
             var items = new List<SPListItem>();
-            foreach (SPWeb w in web.WebsInScope((string)webs.Attribute("Scope"), WebUrl))
+            foreach (SPWeb w in web.WebsInScope((string)webs.Attribute("Scope")))
                 foreach (SPList list in w.Lists)
                     if (listIds.Count > 0 ? listIds.Contains(list.ID) : template == null || list.BaseTemplate.ToString() == template)
                         items.AddRange(list.Items.Where(i => query.Element("Where") == null || Matches(query.Element("Where").Elements().First(), i)));
