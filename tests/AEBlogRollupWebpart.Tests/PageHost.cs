@@ -3,6 +3,9 @@ using System.IO;
 using System.Web;
 using System.Web.Hosting;
 
+// Each test class starts ASP.NET application domains of its own; they start one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace AEBlogRollupWebpart.Tests
 {
     // Runs pages of a site made for the test through ASP.NET's own pipeline, in-process
