@@ -1,5 +1,6 @@
 // Stand-in for SharePoint's request module (Microsoft.SharePoint.ApplicationRuntime), which also
-// answers for the SharePoint files under /_layouts that the part links to. See README.
+// answers for the SharePoint pages and files that the part links to: list display forms and
+// what it names under /_layouts. See README.
 using System;
 using System.IO;
 using System.Linq;
@@ -26,7 +27,19 @@ namespace Microsoft.SharePoint.ApplicationRuntime
                 if (mapPath != null) mapPath.AddEventHandler(worker, Delegate.CreateDelegate(mapPath.EventHandlerType, typeof(SPRequestModule).GetMethod("MapWindowsPath")));
 
                 string path = context.Request.Path.ToLowerInvariant();
-                if (!path.StartsWith("/_layouts/")) return;
+                if (!path.StartsWith("/_layouts/"))
+                {
+                    // A list's display form shows the item's title and body.
+                    SPWeb web = SPContext.Current.Web;
+                    string form = context.Request.Path.Substring(web.ServerRelativeUrl.TrimEnd('/').Length).TrimStart('/');
+                    SPList list = web.Lists.FirstOrDefault(l => string.Equals(l.Forms[PAGETYPE.PAGE_DISPLAYFORM].Url, form, StringComparison.OrdinalIgnoreCase));
+                    SPListItem item = list == null ? null : list.Items.Find(i => i.ID.ToString() == context.Request.QueryString["ID"]);
+                    if (item == null) return;
+                    string title = HttpUtility.HtmlEncode(item.Title);
+                    context.Response.Write("<!DOCTYPE html><html><head><title>" + title + "</title></head><body><h1>" + title + "</h1>" + item.Raw("Body") + "</body></html>");
+                    application.CompleteRequest();
+                    return;
+                }
                 if (path.EndsWith("/userphoto.aspx"))
                 {
                     // The user's picture, found by e-mail, account or login.

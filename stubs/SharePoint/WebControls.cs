@@ -50,6 +50,34 @@ namespace Microsoft.SharePoint.WebPartPages
         private static readonly MethodInfo renderContents =
             typeof(WebControl).GetMethod("RenderContents", BindingFlags.Instance | BindingFlags.NonPublic);
 
+        // The few functions of SharePoint's page scripts that parts call in the browser: load
+        // handlers, on-demand scripts (already there), the modal dialog (a framed overlay), the new
+        // item form and presence (none here).
+        private const string PageScript = @"
+var _spBodyOnLoadFunctionNames = [];
+window.addEventListener('load', function () { _spBodyOnLoadFunctionNames.forEach(function (name) { window[name](); }); });
+var SP = { SOD: { executeFunc: function (file, type, callback) { if (callback) callback(); } },
+  UI: { ModalDialog: {
+    showModalDialog: function (options) {
+      var dialog = document.createElement('div');
+      dialog.style.cssText = 'position:fixed;top:5%;left:10%;width:80%;height:85%;background:#fff;border:1px solid #888;z-index:1000';
+      dialog.innerHTML = '<a href=""#"" style=""float:right"" onclick=""this.parentNode.remove();return false"">&times;</a><b></b><iframe style=""width:100%;height:92%;border:0""></iframe>';
+      dialog.querySelector('b').textContent = options.title || '';
+      dialog.querySelector('iframe').src = options.url;
+      document.body.appendChild(dialog);
+    },
+    RefreshPage: function () { location.reload(); } } } };
+function NewItem(url) { location.href = url; }
+function IMNRC() { }
+function IMNImageOnClick() { }
+";
+
+        protected override void OnPreRender(EventArgs e)
+        {
+            base.OnPreRender(e);
+            Page.ClientScript.RegisterClientScriptBlock(typeof(WebPartZone), "SharePointPageScript", PageScript, true);
+        }
+
         protected override void Render(HtmlTextWriter writer)
         {
             foreach (Control control in Controls)
