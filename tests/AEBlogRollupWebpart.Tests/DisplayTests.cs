@@ -24,7 +24,7 @@ namespace AEBlogRollupWebpart.Tests
             Assert.Contains("<span class=AEBLtitle><a class=AEBLlink", cards);
             Assert.Contains(".AEBLcard {width:280px", cards);
 
-            string carousel = Host.Render("ShowAuthor='true'", "style=Carousel&x=" + Uri.EscapeDataString("1"));
+            string carousel = Host.Render("ShowAuthor='true'", "style=Carousel");
             Assert.Contains("<div class='owl-carousel owl-theme'><div class=AEBLcard>", carousel);
             Assert.Contains("src='/_layouts/15/images/AEBlogRollupWebpart/owl.carousel.min.js'", carousel);
             Assert.Contains("href=\"/_layouts/15/images/AEBlogRollupWebpart/owl.theme.default.min.css\"", carousel);
@@ -112,7 +112,7 @@ namespace AEBlogRollupWebpart.Tests
 
             var links = Regex.Matches(html, "(?:src|href)=[\"']?(/(?:_layouts|WebResource)[^\"' >]*)").Cast<Match>()
                 .Select(m => System.Web.HttpUtility.HtmlDecode(m.Groups[1].Value)).Distinct().ToList();
-            Assert.Contains("/_layouts/images/AEBlogRollupWebpart/AEBlogRollupTile.css".Replace("Tile", ""), links);
+            Assert.Contains("/_layouts/images/AEBlogRollupWebpart/AEBlogRollup.css", links);
             Assert.Contains(links, l => l.StartsWith("/WebResource.axd"));
             foreach (string link in links)
             {
