@@ -33,6 +33,7 @@ namespace Microsoft.SharePoint
         public string Title { get { return (string)Element.Attribute("Title"); } }
         internal int BaseTemplate { get { return (int?)Element.Attribute("Template") ?? 100; } }
         internal string RootFolderUrl { get { return (string)Element.Attribute("Url") ?? "Lists/" + Title; } }
+        internal string RootFolderPath { get { return ParentWebUrl.TrimEnd('/') + "/" + RootFolderUrl; } }
 
         public SPListItemCollection Items { get { return new SPListItemCollection(itemElements.Select(i => new SPListItem(this, i))); } }
         public SPFieldCollection Fields { get { return new SPFieldCollection(this); } }

@@ -155,7 +155,7 @@ namespace Microsoft.SharePoint
         {
             string path = FarmData.PathOf(strUrl);
             foreach (SPList list in Lists)
-                if (FarmData.IsUnder(path, ServerRelativeUrl.TrimEnd('/') + "/" + list.RootFolderUrl)) return list;
+                if (FarmData.IsUnder(path, list.RootFolderPath)) return list;
             throw new FileNotFoundException("The list " + strUrl + " does not exist.");
         }
 

@@ -27,13 +27,14 @@ namespace Microsoft.SharePoint
             List<string> fields = XElement.Parse("<ViewFields>" + ViewFields + "</ViewFields>").Elements("FieldRef")
                 .Select(f => (string)f.Attribute("Name")).Distinct().ToList();
             string template = (string)lists.Attribute("ServerTemplate");
+            XElement where = query.Element("Where") == null ? null : query.Element("Where").Elements().First();
             HashSet<Guid> listIds = new HashSet<Guid>(lists.Elements("List").Select(l => new Guid((string)l.Attribute("ID"))));
 
             var items = new List<SPListItem>();
             foreach (SPWeb w in web.WebsInScope((string)webs.Attribute("Scope")))
                 foreach (SPList list in w.Lists)
                     if (listIds.Count > 0 ? listIds.Contains(list.ID) : template == null || list.BaseTemplate.ToString() == template)
-                        items.AddRange(list.Items.Where(i => query.Element("Where") == null || Matches(query.Element("Where").Elements().First(), i)));
+                        items.AddRange(list.Items.Where(i => where == null || Matches(where, i)));
 
             IEnumerable<SPListItem> ordered = items;
             XElement orderBy = query.Element("OrderBy");
@@ -71,7 +72,7 @@ namespace Microsoft.SharePoint
         private static string Text(SPListItem item, string field)
         {
             if (field == "ID") return item.ID.ToString();
-            if (field == "FileDirRef") return item.ID + ";#" + (item.ParentList.ParentWebUrl.TrimEnd('/') + "/" + item.ParentList.RootFolderUrl).TrimStart('/');
+            if (field == "FileDirRef") return item.ID + ";#" + item.ParentList.RootFolderPath.TrimStart('/');
             object value = item[field];
             if (value is DateTime) return ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             return value == null ? "" : value.ToString();
