@@ -80,7 +80,7 @@ namespace Microsoft.SharePoint
 
         private static IComparable SortKey(SPListItem item, string field)
         {
-            if (field == "FileDirRef") return Text(item, field).ToLowerInvariant();
+            if (field == "FileDirRef") return item.ParentList.RootFolderPath.ToLowerInvariant();
             object value = field == "ID" ? item.ID : item[field];
             double number;
             if (value is string && item.Fields.GetFieldByInternalName(field).Type == SPFieldType.Number

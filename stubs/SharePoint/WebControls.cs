@@ -110,12 +110,15 @@ function IMNImageOnClick() { }
                 }
                 writer.Write("</div></div>");
             }
-            // In edit mode the tool pane shows each part's editor parts.
+            // In edit mode the tool pane shows each part's editor parts; a part without any
+            // (Mono's WebPart has no CreateEditorParts) shows none.
             if (SPContext.Current.FormContext.FormMode != WebControls.SPControlMode.Edit) return;
             foreach (WebPart part in Controls.OfType<WebPart>())
             {
                 writer.Write("<div class=\"ms-ToolPaneOuter\" id=\"ToolPane_" + part.ClientID + "\">");
-                foreach (EditorPart editor in (EditorPartCollection)part.GetType().GetMethod("CreateEditorParts").Invoke(part, null))
+                MethodInfo create = part.GetType().GetMethod("CreateEditorParts");
+                EditorPartCollection editors = create == null ? null : (EditorPartCollection)create.Invoke(part, null);
+                if (editors != null) foreach (EditorPart editor in editors)
                 {
                     writer.Write("<div class=\"ms-TPBody\">");
                     renderContents.Invoke(editor, new object[] { writer });

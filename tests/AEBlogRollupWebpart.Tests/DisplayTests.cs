@@ -51,12 +51,13 @@ namespace AEBlogRollupWebpart.Tests
         {
             string html = Host.Render("Tabs='true'");
 
-            Assert.Matches("<label for='aetab1AEBL\\d+'>Alpha Blog</label>", html);
-            Assert.Matches("<label for='aetab2AEBL\\d+'>Beta Blog</label>", html);
+            // Post IDs interleave across the blogs, so the posts must be grouped by their list's folder.
+            Assert.Equal(new[] { "Alpha Blog", "Beta Blog" },
+                Regex.Matches(html, "<label for='aetab\\d+AEBL\\d+'>(.*?)</label>").Cast<Match>().Select(m => m.Groups[1].Value));
             string first = Regex.Match(html, "<section id='aebl1.*?</section>").Value;
-            Assert.Contains(">A1</span>", first);
+            Assert.Equal(new[] { "A1", "A2", "A3" }, Regex.Matches(first, ">(A\\d)</span>").Cast<Match>().Select(m => m.Groups[1].Value));
             Assert.DoesNotContain(">B1</span>", first);
-            Assert.Contains(">B1</span>", Regex.Match(html, "<section id='aebl2.*?</section>").Value);
+            Assert.Contains(">B2</span>", Regex.Match(html, "<section id='aebl2.*?</section>").Value);
         }
 
         [Fact]

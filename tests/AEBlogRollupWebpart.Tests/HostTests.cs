@@ -30,6 +30,11 @@ namespace AEBlogRollupWebpart.Tests
             Assert.Contains("Version 2.0.66", edit);
             Assert.Contains("<font color=green>30 day Evaluation period: 30 days left</font>", edit);
             Assert.DoesNotContain("ms-ToolPaneOuter", Host.Render(""));
+
+            // A part without editor parts (the filter) leaves the tool pane and the page working.
+            string filtered = Host.Send(Host.PageFor("Header='Posts of {month} {year}'", "", Filter), "ToolPaneView=2&value=" + LastMonth.ToString("yyyy-MM-dd")).Body;
+            Assert.Contains("Posts of " + LastMonth.ToString("MMMM yyyy"), filtered);
+            Assert.Contains("<font color=green>30 day Evaluation period: 30 days left</font>", filtered);
         }
 
         [Fact]
