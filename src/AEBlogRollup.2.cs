@@ -213,12 +213,13 @@ namespace AEBlogRollupWebpart
                     if (Settings.Owner.trace) Settings.Owner.debugLog += "<li>Sitecoll:" + i.Url;
                     // This is a plain string prefix match, so the site collection at blogSite and
                     // every one whose URL begins with it are collected. Only the URL string is
-                    // kept, not the SPSite.
+                    // kept, and the SPSite is disposed.
                     if (i.Url.StartsWith(blogSite))
                     {
                         siteCollections.Add(i.Url);
                         if (Settings.Owner.trace) Settings.Owner.debugLog += " ..adding";
                     }
+                    i.Dispose();
                 }
             }
         }

@@ -83,27 +83,31 @@ namespace AEBlogRollupWebpart {
           } else {
             userWeb = Settings.mySite.OpenWeb();
           }
-          // Unlike the "current" branch, a lookup failure here propagates to the caller.
-          SPListItem item = userWeb.SiteUserInfoList.Items.GetItemById(User.userID);
-          Picture.pictureURL = (string)item["Picture"];
-          User.email = (string)item["EMail"];
-          if (Host.Owner.SPVersion >= 15) {
-            User.account = item.Title;
-          } else if (isVariation) {
-            // Before version 15 the variation site reads the account from the fixed "Konto" column
-            // instead of Settings.accountColumn.
-            User.account = (string)item["Konto"];
-          } else {
-            User.account = (string)item[Settings.accountColumn];
-          }
-          if (Host.Owner.trace) {
-            Host.Owner.debugLog += "<br>UserInfo=" + User.email + "|" + User.account;
-          }
-          userWeb.Dispose();
-          // Only the variation site is opened here; the MySite SPSite belongs to Settings and
-          // stays open.
-          if (isVariation) {
-            variationSite.Dispose();
+          // Unlike the "current" branch, a lookup failure here propagates to the caller, after
+          // the disposal below.
+          try {
+            SPListItem item = userWeb.SiteUserInfoList.Items.GetItemById(User.userID);
+            Picture.pictureURL = (string)item["Picture"];
+            User.email = (string)item["EMail"];
+            if (Host.Owner.SPVersion >= 15) {
+              User.account = item.Title;
+            } else if (isVariation) {
+              // Before version 15 the variation site reads the account from the fixed "Konto" column
+              // instead of Settings.accountColumn.
+              User.account = (string)item["Konto"];
+            } else {
+              User.account = (string)item[Settings.accountColumn];
+            }
+            if (Host.Owner.trace) {
+              Host.Owner.debugLog += "<br>UserInfo=" + User.email + "|" + User.account;
+            }
+          } finally {
+            userWeb.Dispose();
+            // Only the variation site is opened here; the MySite SPSite belongs to Settings and
+            // stays open.
+            if (isVariation) {
+              variationSite.Dispose();
+            }
           }
         }
       }

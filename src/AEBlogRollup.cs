@@ -482,6 +482,8 @@ namespace AEBlogRollupWebpart
             WebPart option 'log=1' or the query string parameter 'AElog=1' writes debug information to the log file _layouts\aelog.txt
         */
 
+        private static readonly object logFileLock = new object();
+
         private void LogEvent(string message)
         {
             // Each call appends one line to aelog.txt under _layouts, using elevated privileges so
@@ -491,9 +493,12 @@ namespace AEBlogRollupWebpart
             {
                 SPSecurity.RunWithElevatedPrivileges(delegate()
                 {
-                    StreamWriter logFile = new StreamWriter(layoutsPath + "\\aelog.txt", true);
-                    logFile.WriteLine("AEBL " + DateTime.Now.ToLongTimeString() + ":" + message);
-                    logFile.Close();
+                    lock (logFileLock)
+                    {
+                        StreamWriter logFile = new StreamWriter(layoutsPath + "\\aelog.txt", true);
+                        logFile.WriteLine("AEBL " + DateTime.Now.ToLongTimeString() + ":" + message);
+                        logFile.Close();
+                    }
                 });
             }
         }

@@ -443,7 +443,7 @@ namespace AEBlogRollupWebpart
                                                     fAlt = fAlt.Trim().Replace("'", "");
                                                 }
                                                 srcPos = bodyText.IndexOf(">", imgPos + 1);
-                                                if (bodyText.Substring(srcPos + 1, 4) == "</a>")
+                                                if (bodyText.Substring(srcPos + 1).StartsWith("</a>"))
                                                 {
                                                     if (owner.trace) { owner.debugLog += "<br>img is linked:"; }
                                                     int linkPos = bodyText.LastIndexOf(" href=", imgPos);
@@ -602,8 +602,8 @@ namespace AEBlogRollupWebpart
                                                 {
                                                     try
                                                     {
-                                                        dDates = itemcount[Settings.categoryField].ToString();
-                                                        catLine = dDates;
+                                                        catLine = itemcount[Settings.categoryField].ToString();
+                                                        dDates = SPHttpUtility.HtmlEncode(catLine);
                                                         if (itemcount.Fields.GetFieldByInternalName(Settings.categoryField).Type == SPFieldType.Lookup)
                                                         {
                                                             if (owner.trace) { owner.debugLog += "<br>Category Lookup:" + dDates; }
@@ -652,9 +652,9 @@ namespace AEBlogRollupWebpart
                                                                         catLine = clValue.LookupValue;
                                                                         if (Settings.linkCategory)
                                                                         {
-                                                                            dDates += "<a class=AEBlogLink href='" + parentUrl + "/Lists/" + ctList + "/Category.aspx?CategoryId=" + clValue.LookupId + "&Name=" + catLine.Replace("'", "%27") + "'>" + catLine + "</a>";
+                                                                            dDates += "<a class=AEBlogLink href='" + parentUrl + "/Lists/" + ctList + "/Category.aspx?CategoryId=" + clValue.LookupId + "&Name=" + catLine.Replace("'", "%27") + "'>" + SPHttpUtility.HtmlEncode(catLine) + "</a>";
                                                                         }
-                                                                        else dDates += catLine;
+                                                                        else dDates += SPHttpUtility.HtmlEncode(catLine);
                                                                     }
                                                                 }
                                                             }
@@ -690,7 +690,7 @@ namespace AEBlogRollupWebpart
                                                     if (!String.IsNullOrEmpty(dDates))
                                                     {
                                                         //system is using Category based pictures
-                                                        thumb = State.picColumn.Replace("{Category}", catLine);
+                                                        thumb = State.picColumn.Replace("{Category}", SPHttpUtility.HtmlEncode(catLine));
                                                     }
                                                     else thumb = State.defaultThumb;
                                                 }
@@ -765,7 +765,6 @@ namespace AEBlogRollupWebpart
                                                 }
                                                 if (!Settings.alternateImages) { atitle += "</td>"; }
                                                 if (Settings.linkPicture) { dst += "</a>"; }
-                                                if (!Settings.alternateImages) { atitle += "</td>"; }
                                             }
 
                                             if ((Settings.showAuthorPic && !State.extractImage) || Settings.showPresence)
@@ -835,19 +834,24 @@ namespace AEBlogRollupWebpart
                                                                         }
                                                                         else tmpWeb = State.mySite.OpenWeb();
 
-                                                                        SPList userList = tmpWeb.SiteUserInfoList;
-                                                                        SPListItem userItem = userList.Items.GetItemById(userID);
-                                                                        pictureURL = (string)userItem["Picture"];
-                                                                        email = (string)userItem["EMail"];
-                                                                        if (owner.SPVersion >= 15) { account = userItem.Title; }
-                                                                        else if ( siteCollection.EndsWith( "/de-de" ) ) { account = (string)userItem["Konto"]; }
-                                                                        else { account = (string)userItem[State.accountColumn]; }
-                                                                        if (owner.trace) { owner.debugLog += "<br>UserInfo=" + email + "|" + account; }
-
-                                                                        tmpWeb.Dispose();
-                                                                        if (siteCollection.EndsWith( "/de-de" ))
+                                                                        try
                                                                         {
-                                                                            tmpSite.Dispose();
+                                                                            SPList userList = tmpWeb.SiteUserInfoList;
+                                                                            SPListItem userItem = userList.Items.GetItemById(userID);
+                                                                            pictureURL = (string)userItem["Picture"];
+                                                                            email = (string)userItem["EMail"];
+                                                                            if (owner.SPVersion >= 15) { account = userItem.Title; }
+                                                                            else if ( siteCollection.EndsWith( "/de-de" ) ) { account = (string)userItem["Konto"]; }
+                                                                            else { account = (string)userItem[State.accountColumn]; }
+                                                                            if (owner.trace) { owner.debugLog += "<br>UserInfo=" + email + "|" + account; }
+                                                                        }
+                                                                        finally
+                                                                        {
+                                                                            tmpWeb.Dispose();
+                                                                            if (siteCollection.EndsWith( "/de-de" ))
+                                                                            {
+                                                                                tmpSite.Dispose();
+                                                                            }
                                                                         }
                                                                     }
 
@@ -1006,7 +1010,7 @@ namespace AEBlogRollupWebpart
                                                 dst += "<td class=AEBlogPicture valign=top style='" + State.topline + ";padding-right:10px'>";
                                                 if (!String.IsNullOrEmpty(logoUrl))
                                                 {
-                                                    dst += "<img class=AEBlogIcon style='" + Settings.imageBorder + "margin-top:3px' width=" + State.thumbSize + " src='" + logoUrl + "'></td>";
+                                                    dst += "<img class=AEBlogIcon style='" + Settings.imageBorder + "margin-top:3px' width=" + State.thumbSize + " src='" + logoUrl + "'>";
                                                 }
                                                 dst += "</td>";
                                                 thumb = logoUrl;
@@ -1285,7 +1289,10 @@ namespace AEBlogRollupWebpart
                                                             }
                                                             else
                                                             {
-                                                                xtraCol = String.Format("{0:" + Settings.extraColumnFormat + "}", xtraCol);
+                                                                double xtraNbr;
+                                                                DateTime xtraDate;
+                                                                if (Double.TryParse(xtraCol, NumberStyles.Float, CultureInfo.InvariantCulture, out xtraNbr)) { xtraCol = String.Format("{0:" + Settings.extraColumnFormat + "}", xtraNbr); }
+                                                                else if (DateTime.TryParse(xtraCol, out xtraDate)) { xtraCol = String.Format("{0:" + Settings.extraColumnFormat + "}", xtraDate); }
                                                             }
                                                             xtraCol += " " + Settings.extraColumnPostfix;
                                                         }
@@ -1322,7 +1329,7 @@ namespace AEBlogRollupWebpart
                                                 if (!owner.cards)
                                                 {
                                                     if (!dst.ToLower().StartsWith("<tr")) dst = "<tr>" + dst;
-                                                    if (!dst.ToLower().EndsWith("</tr")) dst += "</tr>";
+                                                    if (!dst.ToLower().EndsWith("</tr>")) dst += "</tr>";
                                                 }
                                                 dst = dst.Replace("{title}", myTitle);
                                                 dst = dst.Replace("{date}", xDate);

@@ -409,7 +409,7 @@ namespace AEBlogRollupWebpart
                     default:
                         break;
                 }
-                debugLog += "<li>Option " + opt + "=" + ov.Replace("<", "&lt;").Replace(">", "&gt;");
+                debugLog += "<li>Option " + opt.Replace("<", "&lt;").Replace(">", "&gt;") + "=" + ov.Replace("<", "&lt;").Replace(">", "&gt;");
             }
 
             // licensing
@@ -562,7 +562,10 @@ namespace AEBlogRollupWebpart
                 }
                 string siteName = _SiteName;
                 if (isTile && HttpContext.Current.Request.QueryString["site"] != null)
+                {
                     siteName = HttpContext.Current.Request.QueryString["site"];
+                    checkBlogAccess = true; // the request names the site: show only what the user may read there
+                }
                 SPWeb mySite = null;
                 string blogSite = System.Configuration.ConfigurationSettings.AppSettings["AEBL_Site"];
                 if (string.IsNullOrEmpty(blogSite)) blogSite = siteName;
@@ -918,7 +921,7 @@ namespace AEBlogRollupWebpart
                             string sortAsc = "False";
                             if(sortField.EndsWith("/desc"))
                             {
-                                sortAsc = "True";
+                                sortAsc = "False";
                                 sortField = sortField.Replace("/desc", "");
                             }
                             orderby += "<FieldRef Name='" + sortField + "' Ascending='"+sortAsc+"' />";
@@ -988,13 +991,13 @@ namespace AEBlogRollupWebpart
                                         cs += "<Gt><FieldRef Name='Expires' /><Value Type='DateTime'><Today /></Value></Gt>";
                                         cs += "</Or>";
                                     }
-                                    cs += "<In><FieldRef Name='" + catLookupField + "' /><Values>";
+                                    cs += "<In><FieldRef Name='" + System.Security.SecurityElement.Escape(catLookupField) + "' /><Values>";
                                     int st = 0;
                                     if (cats[0] == "NotExpired") st = 1;
                                     for (int c = st; c < cats.Length; c++)
                                     {
-                                        cats[c] = cats[c].Replace("&", "&amp;");
-                                        cs += "<Value Type='Lookup'>" + cats[c] + "</Value>";
+                                        string cat = System.Security.SecurityElement.Escape(cats[c]);
+                                        cs += "<Value Type='Lookup'>" + cat + "</Value>";
                                     }
                                     cs += "</Values></In>";
                                     if (cats[0] == "NotExpired") cs += "</And>";
@@ -1008,7 +1011,7 @@ namespace AEBlogRollupWebpart
                                     {
                                         if (c > 1) cs = "<" + eq + ">" + cs;
                                         if (c > 1) cs += "</" + eq + ">";
-                                        cats[c] = cats[c].Replace("&", "&amp;");
+                                        string cat = System.Security.SecurityElement.Escape(cats[c]);
                                         if (cats[c] == "NotExpired")
                                         {
                                             cs += "<Or>";
@@ -1019,9 +1022,9 @@ namespace AEBlogRollupWebpart
                                         else if (cats[c] == "SuppressExpired")
                                             cs += "<Gt><FieldRef Name='" + dateField + "' /><Value Type='DateTime'><Today OffsetDays='-" + _Expires + "' /></Value></Gt>";
                                         else if (cats[c].StartsWith("!"))
-                                            cs += "<Neq><FieldRef Name='" + catLookupField + "' /><Value Type='Lookup'>" + cats[c].Substring(1) + "</Value></Neq>";
+                                            cs += "<Neq><FieldRef Name='" + System.Security.SecurityElement.Escape(catLookupField) + "' /><Value Type='Lookup'>" + cat.Substring(1) + "</Value></Neq>";
                                         else
-                                            cs += "<Eq><FieldRef Name='" + catLookupField + "' /><Value Type='Lookup'>" + cats[c] + "</Value></Eq>";
+                                            cs += "<Eq><FieldRef Name='" + System.Security.SecurityElement.Escape(catLookupField) + "' /><Value Type='Lookup'>" + cat + "</Value></Eq>";
                                     }
                                     if (cats.Length > 1) cs += "</" + eq + ">";
                                 }
@@ -1326,11 +1329,11 @@ namespace AEBlogRollupWebpart
                         {
                             if (pageNbr == 0)
                                 prev.Enabled = false;
-                            if (pageNbr >= count / pageSize)
+                            if (count > nbrBlogItems) count = nbrBlogItems;
+                            if (pageNbr >= (count - 1) / pageSize)
                                 next.Enabled = false;
                             if (trace) debugLog += "<br>Pager Count=" + count;
                             int p1 = pageNbr + 1;
-                            if (count > nbrBlogItems) count = nbrBlogItems;
                             int ec = (count - 1) / pageSize + 1;
                             if (!string.IsNullOrEmpty(pagerFormat))
                                 pager.Text = "&nbsp;" + pagerFormat.Replace("{page}", p1.ToString()).Replace("{pages}", ec.ToString()) + "&nbsp;";

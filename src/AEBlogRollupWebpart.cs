@@ -81,8 +81,8 @@ namespace AEBlogRollupWebpart
                 //if this is the last tag, we are into the final bit of un-tagged text, so just take it all and close up all open tags and we're done
                 if (openTagIndex == input.Length)
                 {
-                    // The whole text fits within the limit, but the ellipsis and closing tags
-                    // below are still appended.
+                    // The whole text fits within the limit: no ellipsis follows it below, only the
+                    // closing tags.
                     output = input;
                     
                     break;
@@ -129,7 +129,7 @@ namespace AEBlogRollupWebpart
             if(trace) { debugLog += "<br>truncated:" + numLoops; }
 
             //close any open tags in reverse order
-            output += "... ";
+            if (output != input) output += "... ";
             // Tags must close innermost first, so [div, p] becomes "</p></div>".
             openTagsToClose.Reverse();
             foreach (string tagname in openTagsToClose)

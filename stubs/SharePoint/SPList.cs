@@ -53,13 +53,15 @@ namespace Microsoft.SharePoint
             return DoesUserHavePermissions(ParentWeb.CurrentUser, permissionMask);
         }
 
-        // A list with unique permissions ("Members", logins separated by ';') grants the user's
-        // permissions only to its members.
+        // The user holds the permissions given to its login in the list's own site collection; a
+        // list with unique permissions ("Members", logins separated by ';') grants them only to
+        // its members.
         public bool DoesUserHavePermissions(SPUser user, SPBasePermissions permissionMask)
         {
             string members = (string)Element.Attribute("Members");
             if (members != null && user != SPUser.SystemAccount && !members.Split(';').Contains(user.LoginName)) return false;
-            return (user.Permissions & permissionMask) == permissionMask;
+            if (user != SPUser.SystemAccount) user = ParentWeb.SiteUsers.FirstOrDefault(u => u.LoginName == user.LoginName);
+            return user != null && (user.Permissions & permissionMask) == permissionMask;
         }
     }
 

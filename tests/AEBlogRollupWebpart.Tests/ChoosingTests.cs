@@ -22,7 +22,8 @@ namespace AEBlogRollupWebpart.Tests
             "<Web Url='/social' Title='Social'><List Title='Microfeed' Template='120'>" +
             "<Item ID='1' Author='1' Created='" + Date(0.3) + "'><MB_Message>Hello feed</MB_Message></Item></List></Web>",
             otherSites: Site("/sites/news", Blog("sites/news/corp", "Corp News", Post(1, 0.5, "C1", "PostCategory='1'"))) +
-                Site("/sites/dev", Blog("sites/dev/eng", "Eng Blog", Post(1, 1.5, "E1")))));
+                Site("/sites/dev", Blog("sites/dev/eng", "Eng Blog", Post(1, 1.5, "E1"))) +
+                "<Site Url='/hr'><Web Title='HR'>" + Blog("hr/people", "People Blog", Post(1, 0.2, "H1")) + "</Web></Site>"));
 
         // The titles of the posts shown, in their order.
         private static string Shown(string html)
@@ -105,6 +106,12 @@ namespace AEBlogRollupWebpart.Tests
             Assert.Equal("A1", ShownBy("Category='SuppressExpired;NotExpired' Expires='2'"));
             Assert.Equal("A3", ShownBy("Category='Tag=Misc'"));
             Assert.Equal("A1,A2", ShownBy("Category='Tips!' ShowCategory='true'"));
+
+            // A category name with markup is matched and shown as text.
+            string lab = new PageHost(Farm(Blog("alpha", "Alpha Blog", Post(1, 1, "A1", "PostCategory='3'") + Post(2, 2, "A2"))
+                .Replace("'Misc'", "'R&amp;D &lt;Lab&gt;'"))).Render("", "wp=1&showcategory=1&category=" + Uri.EscapeDataString("R&D <Lab>"));
+            Assert.Equal("A1", Shown(lab));
+            Assert.Contains("Category: R&amp;D &lt;Lab&gt;", lab);
         }
 
         [Fact]
@@ -124,6 +131,10 @@ namespace AEBlogRollupWebpart.Tests
             Assert.Equal("C1,A1,B1,A2,B2", ShownBy("SiteName='http://localhost/;http://localhost/sites/news' PageSize='0'"));
             Assert.Equal("E1", ShownBy("SiteName='http://localhost/sites/news=Misc;http://localhost/sites/dev'"));
             Assert.Equal("C1,E1", ShownBy("SiteName='http://127.0.0.1/sites/*'"));
+
+            // A tile's site shows only the posts that the user may read there.
+            Assert.Equal("", ShownBy("", "wp=1&site=http://localhost/hr"));
+            Assert.Equal("C1", ShownBy("", "wp=1&site=http://localhost/sites/news"));
         }
     }
 }

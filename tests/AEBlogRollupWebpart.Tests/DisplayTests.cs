@@ -44,6 +44,7 @@ namespace AEBlogRollupWebpart.Tests
             Assert.Contains("<tr>@<a class=AEBlogLink href='/alpha'>Alpha Blog</a>@<a class=AEBLlink", html);
             Assert.Contains("@" + DateTime.UtcNow.AddDays(-1).Year + "@7.3@</tr>", html);
             Assert.Contains(">Ann Author</a>&nbsp;&nbsp;@", html);
+            Assert.Contains("</td></tr><tr><td><a class=AEBLlink", Host.Render("Options='template=<tr><td>{title}</td></tr>'"));
         }
 
         [Fact]
@@ -84,7 +85,8 @@ namespace AEBlogRollupWebpart.Tests
             Assert.Contains("width=32 src='/pics/ann.png'", listed);
             Assert.Contains("width=32 src='/pics/none.png'", listed);
 
-            Assert.Contains("class=AEBlogIcon style='margin-top:3px' width=48 src='/logos/alpha.png'", Host.Render("ShowBlogIcon='true'"));
+            Assert.Contains("class=AEBlogIcon style='margin-top:3px' width=48 src='/logos/alpha.png'></td><td class=AEBlogBody", Host.Render("ShowBlogIcon='true'"));
+            Assert.Contains("src='/pics/none.png' alt='' title=''></td><td class=AEBlogBody", Host.Render("DefaultThumbnail='/pics/none.png;embedded'"));
             string dated = Host.Render("DefaultThumbnail='blogdate'");
             Assert.Contains("background-image:url(/_layouts/15/images/AEBlogRollupWebpart/blogdate.gif)", dated);
             Assert.Contains("/WebResource.axd?", dated);

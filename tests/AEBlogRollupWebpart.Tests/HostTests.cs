@@ -75,6 +75,7 @@ namespace AEBlogRollupWebpart.Tests
         public void TraceLogAndDisable()
         {
             Assert.Contains("<li>SP Version=15|Build=4569", Host.Render("Options='trace=1'"));
+            Assert.Contains("<li>Option size&lt;10=1", Host.Render("", "wp=1&options=" + Uri.EscapeDataString("trace=1|size<10=1")));
 
             var site = new PageHost(Blogs);
             site.Render("", "AElog=1");

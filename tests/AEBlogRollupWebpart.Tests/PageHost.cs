@@ -27,7 +27,7 @@ namespace AEBlogRollupWebpart.Tests
             Deploy("Layouts", Path.Combine(siteDir, "_layouts", "15"));
             File.WriteAllText(Path.Combine(siteDir, "web.config"),
                 "<configuration><appSettings><add key='SPFarmData' value='~/farm.xml'/>" + appSettings + "</appSettings>" +
-                "<system.web><compilation debug='true'/><customErrors mode='Off'/><pages validateRequest='false' enableEventValidation='false'/><httpModules><add name='SPRequestModule' " +
+                "<system.web><httpRuntime requestValidationMode='2.0'/><compilation debug='true'/><customErrors mode='Off'/><pages validateRequest='false' enableEventValidation='false'/><httpModules><add name='SPRequestModule' " +
                 "type='Microsoft.SharePoint.ApplicationRuntime.SPRequestModule, Microsoft.SharePoint'/></httpModules></system.web></configuration>");
             Farm = farmXml;
             runner = (Runner)ApplicationHost.CreateApplicationHost(typeof(Runner), "/", siteDir);
