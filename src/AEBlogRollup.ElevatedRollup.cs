@@ -123,7 +123,7 @@ namespace AEBlogRollupWebpart
                                             dr[cName + "2"] = sDat;
                                         }
                                     }
-                                    catch (Exception ex) { owner.errorLog += "<br>Date Column Error: " + ex.Message; }
+                                    catch (Exception ex) { owner.html += "<br>Date Column Error: " + ex.Message; }
                                 }
                             }
                         }
@@ -675,7 +675,7 @@ namespace AEBlogRollupWebpart
                                                     }
                                                     catch (Exception ex2)
                                                     {
-                                                        owner.errorLog += "<br>Category Error:" + ex2.Message;
+                                                        owner.html += "<br>Category Error:" + ex2.Message;
                                                         owner.debugLog += "<br><font color=red>Category Error:" + ex2.Message + "</font><br>" + ex2.StackTrace;
                                                     }
                                                 }
@@ -1431,7 +1431,7 @@ namespace AEBlogRollupWebpart
                                                     }
                                                     else
                                                     {
-                                                        owner.errorLog += dst;
+                                                        owner.html += dst;
                                                     }
                                                 }
                                             }
@@ -1453,7 +1453,7 @@ namespace AEBlogRollupWebpart
                             if (!ex.Message.StartsWith("The system cannot find the file"))
                             {
                                 State.error = true;
-                                owner.errorLog = "<br>Web Error: " + ex.Message;
+                                owner.html = "<br>Web Error: " + ex.Message;
                             }
                         }
                     }

@@ -41,7 +41,7 @@ namespace AEBlogRollupWebpart
         protected String _Options = "";
         protected String _LicenseKey = "";
   
-        private String errorLog = "";
+        private String html = "";
         private String debugLog = ""; // debug
         
         /// <summary>

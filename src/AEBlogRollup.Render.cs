@@ -22,9 +22,9 @@ namespace AEBlogRollupWebpart
             LogEvent("Render");
             if (htmlCacheActive)
             {
-                errorLog = (string)HttpContext.Current.Cache[htmlCacheKey];
-                if (trace) errorLog += "<li>HTML fetched from cache:"+htmlCacheKey;
-                writer.Write(errorLog);
+                html = (string)HttpContext.Current.Cache[htmlCacheKey];
+                if (trace) html += "<li>HTML fetched from cache:"+htmlCacheKey;
+                writer.Write(html);
                 return;
             }
 
@@ -88,21 +88,21 @@ namespace AEBlogRollupWebpart
                 }
                 string layouts = "/_layouts";
                 if (SPVersion >= 15) layouts = "/_layouts/15";
-                errorLog = "<div id='AEBRajax'><img src='/_layouts/images/loadingcirclests16.gif'></div>";
-                errorLog += "<script type=\"text/javascript\">\n";
-                errorLog += "_spBodyOnLoadFunctionNames.push('AEBRAsync');";
-                errorLog += "  function AEBRAsync() {\n";
-                errorLog += "    console.log('loaded..');\n";
-                errorLog += "    var tik = new Date().getTime();\n";
-                errorLog += "    $('#AEBRajax').load('" +
+                html = "<div id='AEBRajax'><img src='/_layouts/images/loadingcirclests16.gif'></div>";
+                html += "<script type=\"text/javascript\">\n";
+                html += "_spBodyOnLoadFunctionNames.push('AEBRAsync');";
+                html += "  function AEBRAsync() {\n";
+                html += "    console.log('loaded..');\n";
+                html += "    var tik = new Date().getTime();\n";
+                html += "    $('#AEBRajax').load('" +
                     SPContext.Current.Web.Url + layouts
                     + "/AEBlogRollupWebpart/AEBlogRollup.aspx?IsDlg=1&aebrkey=" 
                     + this.ID+"&tik=' + tik + ' #AEBRajax')\n";
-                errorLog += "  }\n";
-                errorLog += "  console.log('loading..');\n";
-                errorLog += "  var slideInterval = setInterval(AEBRAsync,"+(_RefreshInterval*1000)+");\n";
-                errorLog += "</script>\n";
-                writer.Write(errorLog);
+                html += "  }\n";
+                html += "  console.log('loading..');\n";
+                html += "  var slideInterval = setInterval(AEBRAsync,"+(_RefreshInterval*1000)+");\n";
+                html += "</script>\n";
+                writer.Write(html);
                 if(trace) writer.Write("<ul style='font:8pt Consolas;color:black;background-color:#ffffcc;padding-left:1.5em;clear:both'>" + debugLog + "</ul>");
                 return;
             }
@@ -863,13 +863,13 @@ namespace AEBlogRollupWebpart
                     }
                 }
 
-                if (!cards) errorLog += "<table class=AEBlogContainer border=0 cellpadding=2 cellspacing=0 style='" + _BGColor + "'>";
+                if (!cards) html += "<table class=AEBlogContainer border=0 cellpadding=2 cellspacing=0 style='" + _BGColor + "'>";
                 if (!string.IsNullOrEmpty(_Header))
                 {
                     string hdr = _Header;
                     hdr = hdr.Replace("{month}", myConnDateText);
                     hdr = hdr.Replace("{year}", myConnYearText);
-                    errorLog += "<tr><td colspan=2>" + hdr + "</td></tr>";
+                    html += "<tr><td colspan=2>" + hdr + "</td></tr>";
                 }
 
                 RenderState settings = new RenderState
@@ -1100,14 +1100,14 @@ namespace AEBlogRollupWebpart
                         int pi = rowDates[r].IndexOf("|");
                         int ig = int.Parse(rowDates[r].Substring(pi + 1));
                         if (r == 0)
-                            errorLog += rows[ig].ToString().Replace("[topline]", "");
+                            html += rows[ig].ToString().Replace("[topline]", "");
                         else
-                            errorLog += rows[ig].ToString().Replace("[topline]", "border-top:1px solid silver");
+                            html += rows[ig].ToString().Replace("[topline]", "border-top:1px solid silver");
                     }
                 }
                 // end of recordset
 
-                if (!error && !cards) errorLog += "</table>";
+                if (!error && !cards) html += "</table>";
 
                 // generate rss feed
                 if (_Header.StartsWith("rss"))
@@ -1196,7 +1196,7 @@ namespace AEBlogRollupWebpart
                             an = "<a class='ms-addnew' ID='idHomePageNewLink' href='" + ha + "' onclick=\"" + po + ">" + adNewItemOption + "</a>";
                         footer = footer.Replace("[addnewitem" + acn + "]", an);
                     }
-                    errorLog += footer;
+                    html += footer;
                 }
 
                 // No Posts?
@@ -1211,38 +1211,38 @@ namespace AEBlogRollupWebpart
                         {
                             noPostsText = "";
                             // hide webpart
-                            errorLog += "<script type=\"text/javascript\">\n";
-                            errorLog += "function AEHideBlogWebpart() {\n";
-                            errorLog += "  document.getElementById('MSOZoneCell_WebPart" + this.ClientID.ToString() + "').style.display='none';\n";
-                            errorLog += "}\n";
-                            errorLog += "</script>\n";
+                            html += "<script type=\"text/javascript\">\n";
+                            html += "function AEHideBlogWebpart() {\n";
+                            html += "  document.getElementById('MSOZoneCell_WebPart" + this.ClientID.ToString() + "').style.display='none';\n";
+                            html += "}\n";
+                            html += "</script>\n";
                             if (!this.Page.ClientScript.IsStartupScriptRegistered("AEBLHide"))
                                 this.Page.ClientScript.RegisterStartupScript(typeof(string), "AEBLHide", "AEHideBlogWebpart();", true);
                         }
                     }
-                    errorLog += noPostsText;
+                    html += noPostsText;
                 }
                 else
                 {
                     if (_Tabs)
                     {
-                        errorLog = "<div class='tabset" + aebl + "'>";
+                        html = "<div class='tabset" + aebl + "'>";
                         for (int i = 0; i < blogTits.Count; i++)
                         {
                             string chk = "";
                             if (i == 0) chk = " checked";
-                            errorLog+="<input type='radio' name='tabset"+aebl+"' id='aetab"+(i+1)+aebl+
+                            html+="<input type='radio' name='tabset"+aebl+"' id='aetab"+(i+1)+aebl+
                                 "' aria-controls='aebl"+(i+1)+ aebl+"'"+chk+
                                 "><label for='aetab"+(i+1)+aebl+"'>"+ blogTits[i]+"</label>";
                         }
-                        errorLog += "<div class='tab-panels'>";
+                        html += "<div class='tab-panels'>";
                         for (int i = 0; i < blogTits.Count; i++)
                         {
                             string blc= "<table class=AEBlogContainer border=0 cellpadding=2 cellspacing=0 style='" + _BGColor 
                                 + "'>" + blogDivs[i] + "</table>";
-                            errorLog += "<section id='aebl" + (i + 1) + aebl + "' class='tab-panel'>" + blc + "</section>";
+                            html += "<section id='aebl" + (i + 1) + aebl + "' class='tab-panel'>" + blc + "</section>";
                         }
-                        errorLog += "</div></div>";
+                        html += "</div></div>";
                         css += " \r\n                        .tabset > input[type='radio'] {position: absolute; left: -200vw}\r\n" +
                             "                        .tabset .tab-panel {display: none;}\r\n" +
                             "                        .tabset > input:first-child:checked ~ .tab-panels > .tab-panel:first-child,\r\n" +
@@ -1263,7 +1263,7 @@ namespace AEBlogRollupWebpart
                         string cc = "";
                         if (jQueryDeferredLoad)
                             cc = "<script language='javascript' src='" + jQModuleUrl + "'></script>";
-                        cc += "<div class='owl-carousel owl-theme'>" + errorLog + "</div>";
+                        cc += "<div class='owl-carousel owl-theme'>" + html + "</div>";
                         string cc2 = "<script type=\"text/javascript\">\n";
                         cc2 += "var owl = $('.owl-carousel');\n";
                         cc2 += "owl.owlCarousel({";
@@ -1311,14 +1311,14 @@ namespace AEBlogRollupWebpart
                         if (trace) debugLog += "<li>Instance=" + newJQId;
                         cc2 = cc2.Replace("#AENewsCarousel", "#" + newJQId);
                         cc2 += "</script>\n";
-                        errorLog = cc + cc2;
+                        html = cc + cc2;
                     }
 
                     if (SPVersion >= 15)  // enable modal dialog
                     {
-                        errorLog += "<script type=\"text/javascript\">\n";
-                        errorLog += "SP.SOD.executeFunc('sp.ui.dialog.js', 'SP.UI.ModalDialog.showModalDialog', null);\n";
-                        errorLog += "</script>\n";
+                        html += "<script type=\"text/javascript\">\n";
+                        html += "SP.SOD.executeFunc('sp.ui.dialog.js', 'SP.UI.ModalDialog.showModalDialog', null);\n";
+                        html += "</script>\n";
                     }
                     
 
@@ -1370,7 +1370,7 @@ namespace AEBlogRollupWebpart
                             HtmlTextWriter hw = new HtmlTextWriter(sw);
                             this.RenderChildren(hw);
                             string foot = hw.InnerWriter.ToString();
-                            errorLog += foot;
+                            html += foot;
                         }
 
                     }
@@ -1421,11 +1421,11 @@ namespace AEBlogRollupWebpart
                 }
 
                 if (!String.IsNullOrEmpty(css))
-                    errorLog += "<style>" + css.Replace("<", "\\3C ") + "</style>";
+                    html += "<style>" + css.Replace("<", "\\3C ") + "</style>";
             }
             catch (Exception ex1)
             {
-                errorLog = "Error: " + ex1.Message;
+                html = "Error: " + ex1.Message;
                 debugLog += "<li>" + ex1.StackTrace;
             }
 
@@ -1433,20 +1433,20 @@ namespace AEBlogRollupWebpart
             if (HttpContext.Current.Request.QueryString["ifr"] != null)
             {
                 string ifr = HttpUtility.JavaScriptStringEncode(HttpContext.Current.Request.QueryString["ifr"]);
-                errorLog += "<script type=\"text/javascript\">\n";
-                errorLog += "window.onload=function() {window.parent.document.getElementById('AEIF_" + ifr + 
+                html += "<script type=\"text/javascript\">\n";
+                html += "window.onload=function() {window.parent.document.getElementById('AEIF_" + ifr + 
                     "').height=document.getElementById('"+ClientID+"').scrollHeight};\n";
-                errorLog += "</script>\n";
+                html += "</script>\n";
             }
 
             if (htmlCacheDuration > 0)
             {
-                HttpContext.Current.Cache.Insert(htmlCacheKey, errorLog, null, 
+                HttpContext.Current.Cache.Insert(htmlCacheKey, html, null, 
                     DateTime.Now.AddMinutes(htmlCacheDuration), TimeSpan.Zero);
                 if (trace) debugLog += "<li>HTML added to cache:" + htmlCacheKey;
             }
 
-            writer.Write(errorLog);
+            writer.Write(html);
             if (isTile && status == 0)
                 writer.Write("<div style='clear:both;font-size:12px;line-height:17px;box-sizing:border-box;width:100%;background:#eee;padding:8px'><a href='https://www.vendor.example/apps/page.asp?Q=5791'><font color=#c00>Evaluation Version</font></a><br>&copy; 2024 <a href='https://www.vendor.example'>SAMPLE VENDOR LTD</a></div>");
             if (trace) writer.Write("<ul style='font:8pt Consolas;color:black;background-color:#ffffcc;padding-left:1.5em;clear:both'>" + debugLog + "</ul>");

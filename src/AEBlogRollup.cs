@@ -715,7 +715,7 @@ namespace AEBlogRollupWebpart
                         if (trace) debugLog += "<li>Passed arguments:" + s;
                         // A bad or missing value stops parsing at that index. Fields read before
                         // it keep their new values, later ones keep the personalized values, and
-                        // the message goes to errorLog.
+                        // the message is added to the part's html.
                         string[] arguments = s.Split('¦');
                         _NbrItems = int.Parse(arguments[0]);
                         _NbrItemsPerList = int.Parse(arguments[1]);
@@ -759,7 +759,7 @@ namespace AEBlogRollupWebpart
                     }
                     catch (Exception e2)
                     {
-                        errorLog += "<br>Passed Parameters Error: " + e2.Message;
+                        html += "<br>Passed Parameters Error: " + e2.Message;
                     }
                 }
             }
@@ -854,8 +854,8 @@ namespace AEBlogRollupWebpart
             LogEvent("PreRender");
  
             bool isUserDashboard = false;
-            // If the manager lookup fails, isUserDashboard stays false and the message goes to
-            // errorLog.
+            // If the manager lookup fails, isUserDashboard stays false and the message is added
+            // to the part's html.
             try
             {
                 System.Web.UI.WebControls.WebParts.WebPartManager spWebPartMgr = System.Web.UI.WebControls.WebParts.WebPartManager.GetCurrentWebPartManager(Page);
@@ -863,7 +863,7 @@ namespace AEBlogRollupWebpart
             }
             catch (Exception e2)
             {
-                errorLog += "Web Part Manager:" + e2.Message;
+                html += "Web Part Manager:" + e2.Message;
             }
 
             // InstallDate is stamped on the first full render. It is only marked for saving when a
