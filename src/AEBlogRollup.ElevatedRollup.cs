@@ -1234,7 +1234,7 @@ namespace AEBlogRollupWebpart
                                                                     int stars;
                                                                     for (stars = 0; stars < intRating; stars++)
                                                                     {
-                                                                        myFooter += "<img style='margin-bottom:-3px' src='" + State.ratingStarActi + "' />";
+                                                                        myFooter += "<img style='margin-bottom:-3px' src='" + State.ratingStarActive + "' />";
                                                                     }
                                                                     for (int stars2 = stars; stars2 < 5; stars2++)
                                                                     {
@@ -1420,7 +1420,7 @@ namespace AEBlogRollupWebpart
                                                         {
                                                             webCount++;
                                                             lasttitle = dvList.ParentWeb.Title;
-                                                            State.blogTits.Add(lasttitle);
+                                                            State.blogTitles.Add(lasttitle);
                                                             State.blogDivs.Add(dst);
                                                             if (owner.trace) { owner.debugLog += "<br>next blog:" + webCount + "=" + lasttitle; }
                                                         }

@@ -191,14 +191,14 @@ namespace AEBlogRollupWebpart
             public bool showDate;
             public bool showTimeDelta;
             public string datePrefix;
-            public string ratingStarActi;
+            public string ratingStarActive;
             public string ratingStarVoid;
             public bool hasCksMappings;
             public string[] cksMappings;
             public ArrayList rows;
             public string[] rowDates;
             public ArrayList blogDivs;
-            public ArrayList blogTits;
+            public ArrayList blogTitles;
             public DataView dataView;
 
             public void FindSiteCollections()

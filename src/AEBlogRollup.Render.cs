@@ -793,7 +793,7 @@ namespace AEBlogRollupWebpart
                 if (multipleSiteCollections) topline = "[topline]";
                 string[] rowDates = new string[999];
                 ArrayList blogDivs = new ArrayList();
-                ArrayList blogTits = new ArrayList();
+                ArrayList blogTitles = new ArrayList();
                 DataView dataView = null;
                 string[] Includes = includes.ToLower().Split(';');
                 ArrayList Blogs = new ArrayList();
@@ -834,11 +834,11 @@ namespace AEBlogRollupWebpart
                     datePrefix = dateFormat.Substring(0, dateFormatCond);
                     dateFormat = dateFormat.Substring(dateFormatCond + 1);
                 }
-                string ratingStarActi = "/_layouts/images/RatingsNew.png";
+                string ratingStarActive = "/_layouts/images/RatingsNew.png";
                 string ratingStarVoid = "/_layouts/images/RatingsEmpty.png";
                 if (SPVersion >= 15)
                 {
-                    ratingStarActi = "/_layouts/15/images/RatingsSmallStarFilled.png";
+                    ratingStarActive = "/_layouts/15/images/RatingsSmallStarFilled.png";
                     ratingStarVoid = "/_layouts/15/images/RatingsSmallStarEmpty.png";
                 }
 
@@ -901,9 +901,9 @@ namespace AEBlogRollupWebpart
                     AEBLDetailLink = AEBLDetailLink, currentLCID = currentLCID, accountColumn = accountColumn, footer = footer,
                     globalFooter = globalFooter, categoryNoLineBreak = categoryNoLineBreak, isListAuthor = isListAuthor,
                     newItemURL = newItemURL, rss = rss, error = error, showDate = showDate, showTimeDelta = showTimeDelta,
-                    datePrefix = datePrefix, ratingStarActi = ratingStarActi, ratingStarVoid = ratingStarVoid,
+                    datePrefix = datePrefix, ratingStarActive = ratingStarActive, ratingStarVoid = ratingStarVoid,
                     hasCksMappings = hasCksMappings, cksMappings = cksMappings, rows = rows, rowDates = rowDates,
-                    blogDivs = blogDivs, blogTits = blogTits, dataView = dataView
+                    blogDivs = blogDivs, blogTitles = blogTitles, dataView = dataView
                 };
                 foreach(string siteEntry in siteCollections)
                 {
@@ -913,9 +913,9 @@ namespace AEBlogRollupWebpart
 
                         if (trace) debugLog += "<hr><li>processing Sitecoll:" + siteCollection;
                         LogEvent("processing Sitecoll:" + siteCollection);
-                        string orderby = "<OrderBy>";
+                        string camlQuery = "<OrderBy>";
                         if (_Tabs)
-                            orderby += "<FieldRef Name='FileDirRef' Ascending='True' />";
+                            camlQuery += "<FieldRef Name='FileDirRef' Ascending='True' />";
                         if (!string.IsNullOrEmpty(sortField))
                         {
                             string sortAsc = "False";
@@ -924,10 +924,10 @@ namespace AEBlogRollupWebpart
                                 sortAsc = "False";
                                 sortField = sortField.Replace("/desc", "");
                             }
-                            orderby += "<FieldRef Name='" + sortField + "' Ascending='"+sortAsc+"' />";
+                            camlQuery += "<FieldRef Name='" + sortField + "' Ascending='"+sortAsc+"' />";
                             query.ViewFields += "<FieldRef Name='" + sortField + "' />";
                         }
-                        orderby += "<FieldRef Name='" + dateField + "' Ascending='False' /></OrderBy>";
+                        camlQuery += "<FieldRef Name='" + dateField + "' Ascending='False' /></OrderBy>";
                         string categories = _Category;
                         if (isTile && HttpContext.Current.Request.QueryString["category"] != null)
                             categories = HttpContext.Current.Request.QueryString["category"];
@@ -942,18 +942,18 @@ namespace AEBlogRollupWebpart
                         
                         if (!microblog)
                         {
-                            orderby += "<Where>";
+                            camlQuery += "<Where>";
                             bool hasStartDate = !string.IsNullOrEmpty(startDate);
                             bool hasEndDate = !string.IsNullOrEmpty(endDate);
                             if (hasStartDate || hasEndDate)
-                                orderby += "<And>";
+                                camlQuery += "<And>";
                             if (!String.IsNullOrEmpty(categories) || !string.IsNullOrEmpty(dateRangeFilter))
-                                orderby += "<And>";
+                                camlQuery += "<And>";
                             if (!String.IsNullOrEmpty(categories) && !string.IsNullOrEmpty(dateRangeFilter))
-                                orderby += "<And>";
-                            orderby += "<Eq><FieldRef Name='_ModerationStatus' /><Value Type='Number'>0</Value></Eq>";
+                                camlQuery += "<And>";
+                            camlQuery += "<Eq><FieldRef Name='_ModerationStatus' /><Value Type='Number'>0</Value></Eq>";
                             if (!string.IsNullOrEmpty(dateRangeFilter))
-                                orderby += dateRangeFilter + "</And>";
+                                camlQuery += dateRangeFilter + "</And>";
                             if (!String.IsNullOrEmpty(categories))
                             {
                                 string cs = "";
@@ -1029,35 +1029,35 @@ namespace AEBlogRollupWebpart
                                     if (cats.Length > 1) cs += "</" + eq + ">";
                                 }
                                 cs += "</And>";
-                                orderby += cs;
+                                camlQuery += cs;
                             }
                             if (hasStartDate || hasEndDate)
                             {
                                 if (hasStartDate)
                                 {
                                     if (hasEndDate)
-                                        orderby += "<And>";
+                                        camlQuery += "<And>";
                                 }
                                 if (hasStartDate)
-                                    orderby += "<Or><Leq><FieldRef Name='" + startDate + "' /><Value Type='DateTime'><Today /></Value></Leq><IsNull><FieldRef Name='" + startDate + "' /></IsNull></Or>";
+                                    camlQuery += "<Or><Leq><FieldRef Name='" + startDate + "' /><Value Type='DateTime'><Today /></Value></Leq><IsNull><FieldRef Name='" + startDate + "' /></IsNull></Or>";
                                 if (hasEndDate)
-                                    orderby += "<Or><Geq><FieldRef Name='" + endDate + "' /><Value Type='DateTime'><Today /></Value></Geq><IsNull><FieldRef Name='" + endDate + "' /></IsNull></Or>";
+                                    camlQuery += "<Or><Geq><FieldRef Name='" + endDate + "' /><Value Type='DateTime'><Today /></Value></Geq><IsNull><FieldRef Name='" + endDate + "' /></IsNull></Or>";
                                 if (hasStartDate)
                                 {
                                     if (hasEndDate)
-                                        orderby += "</And>";
+                                        camlQuery += "</And>";
                                 }
-                                orderby += "</And>";
+                                camlQuery += "</And>";
                             }
-                            orderby += "</Where>";
+                            camlQuery += "</Where>";
                         }
 
 
 
                         // Execute Query
 
-                        if (trace) debugLog += "<li>CAML=" + orderby.Replace("<", "[").Replace(">", "]");
-                        query.Query = orderby;
+                        if (trace) debugLog += "<li>CAML=" + camlQuery.Replace("<", "[").Replace(">", "]");
+                        query.Query = camlQuery;
                         if (trace) debugLog += "<li>ViewFields=" + query.ViewFields.Replace("<FieldRef Name=", "").Replace("/>", ",");
                         if (rowLimit > 0) query.RowLimit = rowLimit;
                         if(string.IsNullOrEmpty(categoryField)) 
@@ -1227,16 +1227,16 @@ namespace AEBlogRollupWebpart
                     if (_Tabs)
                     {
                         html = "<div class='tabset" + aebl + "'>";
-                        for (int i = 0; i < blogTits.Count; i++)
+                        for (int i = 0; i < blogTitles.Count; i++)
                         {
                             string chk = "";
                             if (i == 0) chk = " checked";
                             html+="<input type='radio' name='tabset"+aebl+"' id='aetab"+(i+1)+aebl+
                                 "' aria-controls='aebl"+(i+1)+ aebl+"'"+chk+
-                                "><label for='aetab"+(i+1)+aebl+"'>"+ blogTits[i]+"</label>";
+                                "><label for='aetab"+(i+1)+aebl+"'>"+ blogTitles[i]+"</label>";
                         }
                         html += "<div class='tab-panels'>";
-                        for (int i = 0; i < blogTits.Count; i++)
+                        for (int i = 0; i < blogTitles.Count; i++)
                         {
                             string blc= "<table class=AEBlogContainer border=0 cellpadding=2 cellspacing=0 style='" + _BGColor 
                                 + "'>" + blogDivs[i] + "</table>";
