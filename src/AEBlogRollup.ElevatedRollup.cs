@@ -180,7 +180,7 @@ namespace AEBlogRollupWebpart
                                     }
                                 }
 
-                                bool dateOK = !State.hasIncludes;
+                                bool includePost = !State.hasIncludes;
                                 if (State.hasIncludes)
                                 {
                                     string curWeb = dvList.ParentWebUrl.ToLower();
@@ -193,52 +193,52 @@ namespace AEBlogRollupWebpart
                                             if (curWeb == "/" + State.includes[a].Substring(1))
                                             {
                                                 if (owner.trace) { owner.debugLog += " ..excluding"; }
-                                                dateOK = false;
+                                                includePost = false;
                                                 break;
                                             }
-                                            else dateOK = true;
+                                            else includePost = true;
                                         }
                                         else if (curWeb == "/" + State.includes[a])
                                         {
-                                            dateOK = true;
+                                            includePost = true;
                                             break;
                                         }
                                         if (owner.trace) { owner.debugLog += " ..skipping"; }
                                     }
                                 }
                                 if (owner.trace) { owner.debugLog += "|Date=" + dr[Settings.dateField].ToString(); }
-                                DateTime datee;
+                                DateTime postDate;
                                 if (!String.IsNullOrEmpty(Settings.culture))
                                 {
                                     CultureInfo ci = new CultureInfo(Settings.culture);
-                                    datee = DateTime.Parse(dr[Settings.dateField].ToString(), ci);
+                                    postDate = DateTime.Parse(dr[Settings.dateField].ToString(), ci);
                                 }
-                                else datee = DateTime.Parse(dr[Settings.dateField].ToString());
+                                else postDate = DateTime.Parse(dr[Settings.dateField].ToString());
                                 DateTime utcNow1 = SPUtility.GetServerNow(dvWeb);
                                 DateTime utcNow3 = dvWeb.RegionalSettings.TimeZone.UTCToLocalTime(utcNow1);
-                                if (owner.trace) { owner.debugLog += "<br>PubDate=" + datee.ToString() + "|" + System.DateTime.Now.ToString() + "|utcdate=" + utcNow3; }
-                                if (datee > utcNow3)
+                                if (owner.trace) { owner.debugLog += "<br>PubDate=" + postDate.ToString() + "|" + System.DateTime.Now.ToString() + "|utcdate=" + utcNow3; }
+                                if (postDate > utcNow3)
                                 {
-                                    dateOK = false;
+                                    includePost = false;
                                     if (owner.trace) { owner.debugLog += "..future post"; }
                                 }
-                                else if (owner._Expires > 0 && datee.AddDays(owner._Expires) < System.DateTime.Today)
+                                else if (owner._Expires > 0 && postDate.AddDays(owner._Expires) < System.DateTime.Today)
                                 {
-                                    dateOK = false;
+                                    includePost = false;
                                     if (owner.trace) { owner.debugLog += "..expired post"; }
                                 }
 
                                 if (State.usesConnectedDateFilter && cacheDuration > 0)
                                 {
                                     //if there is cacheDuration>0 and we can parse the connectedDateFilterURL, we have to make certain manually
-                                    if (dateOK)
+                                    if (includePost)
                                     {
                                         DateTime connDate;
                                         if (DateTime.TryParse(owner.myConnField, out connDate))
                                         {
-                                            if ((datee < connDate) || (datee >= connDate.AddMonths(+1)))
+                                            if ((postDate < connDate) || (postDate >= connDate.AddMonths(+1)))
                                             {
-                                                dateOK = false;
+                                                includePost = false;
                                                 if (owner.trace) { owner.debugLog += "<br>ConnDate excluding.."; }
                                             }
                                         }
@@ -250,7 +250,7 @@ namespace AEBlogRollupWebpart
                                     if (owner.trace) { owner.debugLog += "<li>" + dr["Created"] + ";" + dr["Modified"]; }
                                     if (dr["Created"].ToString() == dr["Modified"].ToString() && dr["ID"].ToString() == "1")
                                     {
-                                        dateOK = false;
+                                        includePost = false;
                                     }
                                 }
 
@@ -262,7 +262,7 @@ namespace AEBlogRollupWebpart
 
                                 if (!duplicate)
                                 {
-                                    if (dateOK)
+                                    if (includePost)
                                     {
                                         if (hasBlogAccess)
                                         {
@@ -320,9 +320,9 @@ namespace AEBlogRollupWebpart
                                                         int colpos = parentUrl.LastIndexOf("/");
                                                         if (colpos > 0)
                                                         {
-                                                            string caddo = parentUrl.Substring(0, colpos);
-                                                            if (owner.trace) { owner.debugLog += "|" + caddo; }
-                                                            if (siteCollection.EndsWith(caddo)) { parentUrl = parentUrl.Substring(colpos); }
+                                                            string parentPath = parentUrl.Substring(0, colpos);
+                                                            if (owner.trace) { owner.debugLog += "|" + parentPath; }
+                                                            if (siteCollection.EndsWith(parentPath)) { parentUrl = parentUrl.Substring(colpos); }
                                                             if (owner.trace) { owner.debugLog += "|" + parentUrl; }
                                                         }
                                                         string sColl2 = siteCollection;
@@ -406,7 +406,7 @@ namespace AEBlogRollupWebpart
                                             else Aelink = "<a class=AEBLlink target='_top' href='" + fullURL + "&Source=" + State.pageUrl + "'>";
                                             string newFlag = "";
                                             string newFlagClass = "";
-                                            if (owner._NewFlag && datee.AddDays(Settings.newFlagDays) >= System.DateTime.Today)
+                                            if (owner._NewFlag && postDate.AddDays(Settings.newFlagDays) >= System.DateTime.Today)
                                             {
                                                 newFlag = "<img src='/_layouts/" + State.currentLCID + "/images/new.gif' alt='New' title='New' class='ms-newgif' />";
                                                 newFlagClass = " AEBLitemtitlenew";
@@ -499,12 +499,12 @@ namespace AEBlogRollupWebpart
                                                                 if (colpos > 0) { sColl2 = sColl2.Substring(colpos + 2); }
                                                                 colpos = sColl2.IndexOf("/");
                                                                 if (colpos > 0) { sColl2 = sColl2.Substring(colpos); }
-                                                                string pCaddo = imgUrl;
-                                                                if (imgUrl.ToLower().StartsWith(sColl2.ToLower())) { pCaddo = imgUrl.Substring(sColl2.Length); }
-                                                                if (owner.trace) { owner.debugLog += "<br>embedded IMG URL 2=" + siteCollection + pCaddo; }
+                                                                string relativeUrl = imgUrl;
+                                                                if (imgUrl.ToLower().StartsWith(sColl2.ToLower())) { relativeUrl = imgUrl.Substring(sColl2.Length); }
+                                                                if (owner.trace) { owner.debugLog += "<br>embedded IMG URL 2=" + siteCollection + relativeUrl; }
 
 
-                                                                bodyText = bodyText.Replace(imgUrl, siteCollection + pCaddo);
+                                                                bodyText = bodyText.Replace(imgUrl, siteCollection + relativeUrl);
                                                             }
                                                         }
                                                     }
@@ -525,11 +525,11 @@ namespace AEBlogRollupWebpart
                                                                 if (colpos > 0) { sColl2 = sColl2.Substring(colpos + 2); }
                                                                 colpos = sColl2.IndexOf("/");
                                                                 if (colpos > 0) { sColl2 = sColl2.Substring(colpos); }
-                                                                string pCaddo = imgUrl;
-                                                                if (imgUrl.ToLower().StartsWith(sColl2.ToLower())) { pCaddo = imgUrl.Substring(sColl2.Length); }
-                                                                if (owner.trace) { owner.debugLog += "<br>embedded link 2=" + siteCollection + pCaddo; }
+                                                                string relativeUrl = imgUrl;
+                                                                if (imgUrl.ToLower().StartsWith(sColl2.ToLower())) { relativeUrl = imgUrl.Substring(sColl2.Length); }
+                                                                if (owner.trace) { owner.debugLog += "<br>embedded link 2=" + siteCollection + relativeUrl; }
 
-                                                                bodyText = bodyText.Replace(imgUrl, siteCollection + pCaddo);
+                                                                bodyText = bodyText.Replace(imgUrl, siteCollection + relativeUrl);
                                                             }
                                                         }
                                                     }
@@ -576,7 +576,7 @@ namespace AEBlogRollupWebpart
                                             if (owner.trace) { owner.debugLog += "<br>Author=" + author; }
                                             string[] sauth1 = author.Split(';');
                                             int userID = int.Parse(sauth1[0]);
-                                            string sauth2 = SPHttpUtility.HtmlEncode(sauth1[1].Substring(1));
+                                            string authorName = SPHttpUtility.HtmlEncode(sauth1[1].Substring(1));
                                             string email = "";
                                             string account="";
 
@@ -591,32 +591,32 @@ namespace AEBlogRollupWebpart
                                                     dst += "<td>" + myTitle + "</td></tr><tr class=AEBlogCell>";
                                                     break;
                                             }
-                                            string dDates = "";
+                                            string categoryHtml = "";
                                             string catLine = "";
                                             Boolean categoryOK = true;
                                             if (Settings.showCategory || State.catPicture)
                                             {
-                                                SPListItem itemcount;
-                                                itemcount = dvList.Items.GetItemById(int.Parse(nID));
-                                                if (itemcount[Settings.categoryField] != null)
+                                                SPListItem postItem;
+                                                postItem = dvList.Items.GetItemById(int.Parse(nID));
+                                                if (postItem[Settings.categoryField] != null)
                                                 {
                                                     try
                                                     {
-                                                        catLine = itemcount[Settings.categoryField].ToString();
-                                                        dDates = SPHttpUtility.HtmlEncode(catLine);
-                                                        if (itemcount.Fields.GetFieldByInternalName(Settings.categoryField).Type == SPFieldType.Lookup)
+                                                        catLine = postItem[Settings.categoryField].ToString();
+                                                        categoryHtml = SPHttpUtility.HtmlEncode(catLine);
+                                                        if (postItem.Fields.GetFieldByInternalName(Settings.categoryField).Type == SPFieldType.Lookup)
                                                         {
-                                                            if (owner.trace) { owner.debugLog += "<br>Category Lookup:" + dDates; }
-                                                            if (!String.IsNullOrEmpty(dDates))
+                                                            if (owner.trace) { owner.debugLog += "<br>Category Lookup:" + categoryHtml; }
+                                                            if (!String.IsNullOrEmpty(categoryHtml))
                                                             {
-                                                                if (itemcount[Settings.categoryField] is SPFieldLookupValueCollection)
+                                                                if (postItem[Settings.categoryField] is SPFieldLookupValueCollection)
                                                                 {
-                                                                    dDates = "";
+                                                                    categoryHtml = "";
                                                                     string ctList = "";
                                                                     if (Settings.linkCategory)
                                                                     {
-                                                                        SPFieldLookup clName = (dvList.Fields.GetFieldByInternalName(Settings.categoryField) as SPFieldLookup);
-                                                                        ctList = clName.LookupList;
+                                                                        SPFieldLookup lookupField = (dvList.Fields.GetFieldByInternalName(Settings.categoryField) as SPFieldLookup);
+                                                                        ctList = lookupField.LookupList;
                                                                         Guid ctListid = new Guid(ctList);
                                                                         ctList = dvWeb.Lists.GetList(ctListid, true).Title;
                                                                         if (owner.trace) { owner.debugLog += "|" + ctList; }
@@ -625,7 +625,7 @@ namespace AEBlogRollupWebpart
                                                                     {
                                                                         categoryOK = false;
                                                                     }
-                                                                    foreach (SPFieldLookupValue clValue in (List<SPFieldLookupValue>)itemcount[Settings.categoryField])
+                                                                    foreach (SPFieldLookupValue clValue in (List<SPFieldLookupValue>)postItem[Settings.categoryField])
                                                                     {
                                                                         if (owner.filteredByCats && extraCatCheck)
                                                                         {
@@ -648,22 +648,22 @@ namespace AEBlogRollupWebpart
 
                                                                             }
                                                                         }
-                                                                        if (!String.IsNullOrEmpty(dDates)) { dDates += ", "; }
+                                                                        if (!String.IsNullOrEmpty(categoryHtml)) { categoryHtml += ", "; }
                                                                         catLine = clValue.LookupValue;
                                                                         if (Settings.linkCategory)
                                                                         {
-                                                                            dDates += "<a class=AEBlogLink href='" + parentUrl + "/Lists/" + ctList + "/Category.aspx?CategoryId=" + clValue.LookupId + "&Name=" + catLine.Replace("'", "%27") + "'>" + SPHttpUtility.HtmlEncode(catLine) + "</a>";
+                                                                            categoryHtml += "<a class=AEBlogLink href='" + parentUrl + "/Lists/" + ctList + "/Category.aspx?CategoryId=" + clValue.LookupId + "&Name=" + catLine.Replace("'", "%27") + "'>" + SPHttpUtility.HtmlEncode(catLine) + "</a>";
                                                                         }
-                                                                        else dDates += SPHttpUtility.HtmlEncode(catLine);
+                                                                        else categoryHtml += SPHttpUtility.HtmlEncode(catLine);
                                                                     }
                                                                 }
                                                             }
                                                         }
-                                                        if (!String.IsNullOrEmpty(dDates))
+                                                        if (!String.IsNullOrEmpty(categoryHtml))
                                                         {
-                                                            int catPos = dDates.IndexOf(";#");
-                                                            if (catPos > 0) { dDates = dDates.Substring(catPos + 2); }
-                                                            if (owner.trace) { owner.debugLog += "|" + dDates; }
+                                                            int catPos = categoryHtml.IndexOf(";#");
+                                                            if (catPos > 0) { categoryHtml = categoryHtml.Substring(catPos + 2); }
+                                                            if (owner.trace) { owner.debugLog += "|" + categoryHtml; }
                                                         }
                                                         else if (owner.filteredByCats)
                                                         {
@@ -682,12 +682,12 @@ namespace AEBlogRollupWebpart
                                             }
 
                                             string thumb = "";
-                                            string atitle = "";
+                                            string pictureCell = "";
                                             if (!String.IsNullOrEmpty(State.picColumn))
                                             {
                                                 if (State.catPicture)
                                                 {
-                                                    if (!String.IsNullOrEmpty(dDates))
+                                                    if (!String.IsNullOrEmpty(categoryHtml))
                                                     {
                                                         //system is using Category based pictures
                                                         thumb = State.picColumn.Replace("{Category}", SPHttpUtility.HtmlEncode(catLine));
@@ -743,7 +743,7 @@ namespace AEBlogRollupWebpart
 
                                             if (State.extractImage)
                                             {
-                                                if (!Settings.alternateImages) { atitle = "<td class=AEBlogPicture valign=top style='" + State.topline + ";padding-right:10px'>"; }
+                                                if (!Settings.alternateImages) { pictureCell = "<td class=AEBlogPicture valign=top style='" + State.topline + ";padding-right:10px'>"; }
                                                 if (fImage == "") fImage = State.defaultThumb;
                                                 else
                                                 {
@@ -758,12 +758,12 @@ namespace AEBlogRollupWebpart
                                                         if (State.count % 2 == 0) { ffa = "float:left;margin-right:9px;"; }
                                                         else ffa = "float:right;";
                                                     }
-                                                    if (!String.IsNullOrEmpty(fLink)) atitle += "<a href='" + fLink + "'>";
-                                                    atitle += "<img border=0 class=AEBlogAuthor style='" + ffa + Settings.imageBorder + "margin-top:3px' width=" + State.thumbSize + " src='" + fImage + "' alt='" + fAlt + "' title='" + fAlt + "'>";
-                                                    if (!String.IsNullOrEmpty(fLink)) atitle += "</a>";
+                                                    if (!String.IsNullOrEmpty(fLink)) pictureCell += "<a href='" + fLink + "'>";
+                                                    pictureCell += "<img border=0 class=AEBlogAuthor style='" + ffa + Settings.imageBorder + "margin-top:3px' width=" + State.thumbSize + " src='" + fImage + "' alt='" + fAlt + "' title='" + fAlt + "'>";
+                                                    if (!String.IsNullOrEmpty(fLink)) pictureCell += "</a>";
                                                     thumb = fImage;
                                                 }
-                                                if (!Settings.alternateImages) { atitle += "</td>"; }
+                                                if (!Settings.alternateImages) { pictureCell += "</td>"; }
                                                 if (Settings.linkPicture) { dst += "</a>"; }
                                             }
 
@@ -772,10 +772,10 @@ namespace AEBlogRollupWebpart
                                                 if (State.defaultThumb.StartsWith("!") && !State.extractImage)
                                                 {
                                                     string defThumb = State.defaultThumb.Substring(1);
-                                                    atitle = "<td class=AEBlogPicture valign=top style='" + State.topline + ";padding-right:10px'>";
+                                                    pictureCell = "<td class=AEBlogPicture valign=top style='" + State.topline + ";padding-right:10px'>";
                                                     string thSize = "";
                                                     if (State.thumbSize != "t") thSize = "width=" + State.thumbSize;
-                                                    atitle += "<img class=AEBlogAuthor style='" + Settings.imageBorder + "margin-top:3px' " + thSize + " src='" + defThumb + "'></td>";
+                                                    pictureCell += "<img class=AEBlogAuthor style='" + Settings.imageBorder + "margin-top:3px' " + thSize + " src='" + defThumb + "'></td>";
                                                 }
                                                 else
                                                 {
@@ -957,7 +957,7 @@ namespace AEBlogRollupWebpart
                                                         }
                                                         if (Settings.showAuthorPic)
                                                         {
-                                                            if (!Settings.alternateImages) { atitle = "<td class=AEBlogPicture valign=top style='" + State.topline + ";padding-right:10px'>"; }
+                                                            if (!Settings.alternateImages) { pictureCell = "<td class=AEBlogPicture valign=top style='" + State.topline + ";padding-right:10px'>"; }
                                                             string thSize = "";
                                                             if (State.thumbSize != "t") thSize = "width=" + State.thumbSize;
 
@@ -976,8 +976,8 @@ namespace AEBlogRollupWebpart
                                                                 if (State.count % 2 == 0) { ffa = "float:left;margin-right:9px;"; }
                                                                 else ffa = "float:right;";
                                                             }
-                                                            atitle += "<img class=AEBlogAuthor style='" + ffa + Settings.imageBorder + "margin-top:3px' " + thSize + " src='" + pictureURL + "'>";
-                                                            if (!Settings.alternateImages) { atitle += "</td>"; }
+                                                            pictureCell += "<img class=AEBlogAuthor style='" + ffa + Settings.imageBorder + "margin-top:3px' " + thSize + " src='" + pictureURL + "'>";
+                                                            if (!Settings.alternateImages) { pictureCell += "</td>"; }
                                                             thumb = pictureURL;
 
                                                         }
@@ -1029,9 +1029,9 @@ namespace AEBlogRollupWebpart
                                             }
 
                                             if (Settings.blogLayout == "2") { dst += "</tr><tr class=AEBlogCell>"; }
-                                            if (!Settings.alternateImages) { dst += atitle; }
+                                            if (!Settings.alternateImages) { dst += pictureCell; }
                                             dst += "<td class=AEBlogBody valign=top style='" + State.topline + "'>";
-                                            if (Settings.alternateImages) { dst += atitle; }
+                                            if (Settings.alternateImages) { dst += pictureCell; }
 
                                             if (Settings.showTitle && Settings.blogLayout != "1" && Settings.blogLayout != "2")
                                             { dst += myTitle; }
@@ -1082,16 +1082,16 @@ namespace AEBlogRollupWebpart
                                                     {
                                                         string authorSite = Settings.mySubsite;
                                                         if (siteCollection != "current" && String.IsNullOrEmpty(Settings.mySubsite)) { authorSite = parentUrl; }
-                                                        sauth2 = "<a class=AEBlogLink href='" + authorSite + "/_layouts/15/userdisp.aspx?ID=" + userID + "'>" + sauth2 + "</a>";
+                                                        authorName = "<a class=AEBlogLink href='" + authorSite + "/_layouts/15/userdisp.aspx?ID=" + userID + "'>" + authorName + "</a>";
                                                     }
 
                                                     else if (!String.IsNullOrEmpty(Settings.mySiteLink) && !String.IsNullOrEmpty(account))
                                                     {
                                                         string mySiteUrl = Settings.mySiteLink.Replace("{accountname}", account);
-                                                        sauth2 = "<a class=AEBlogLink href='" + mySiteUrl + "'>" + sauth2 + "</a>";
+                                                        authorName = "<a class=AEBlogLink href='" + mySiteUrl + "'>" + authorName + "</a>";
                                                     }
 
-                                                    myFooter += sauth2;
+                                                    myFooter += authorName;
                                                     hasFooter = true;
                                                 }
 
@@ -1135,7 +1135,7 @@ namespace AEBlogRollupWebpart
                                                     myFooter += commentLink;
                                                 }
 
-                                                if (Settings.showCategory && !String.IsNullOrEmpty(dDates))
+                                                if (Settings.showCategory && !String.IsNullOrEmpty(categoryHtml))
                                                 {
                                                     if (hasFooter)
                                                     {
@@ -1145,7 +1145,7 @@ namespace AEBlogRollupWebpart
                                                         }
                                                         else myFooter += "<br/>";
                                                     }
-                                                    myFooter += Settings.categoryLabel + ": " + dDates;
+                                                    myFooter += Settings.categoryLabel + ": " + categoryHtml;
                                                 }
                                                 if (Settings.displayComments)
                                                 {
@@ -1334,7 +1334,7 @@ namespace AEBlogRollupWebpart
                                                 dst = dst.Replace("{title}", myTitle);
                                                 dst = dst.Replace("{date}", xDate);
                                                 dst = dst.Replace("{dateicon}", String.Format("{0:MMMM}", bDate) + "<br/>" + bDate.Day);
-                                                if (Settings.showAuthor) dst = dst.Replace("{author}", sauth2 + "&nbsp;&nbsp;");
+                                                if (Settings.showAuthor) dst = dst.Replace("{author}", authorName + "&nbsp;&nbsp;");
                                                 else dst = dst.Replace("{author}", "");
                                                 dst = dst.Replace("{blog}", blogLink);
                                                 dst = dst.Replace("{picture}", thumb);
