@@ -38,13 +38,13 @@ namespace AEBlogRollupWebpart {
       internal sealed class UserInfoLoader {
         public PictureInfo Picture;
         public UserInfo User;
-        public ElevatedRollup Config;
-        public RollupContext Settings;
-        public RenderState Host;
+        public ElevatedRollup Rollup;
+        public RollupContext State;
+        public RenderState Settings;
         public string siteUrl;
 
         public void LoadUserInfo() {
-          if (Config.siteCollection == "current") {
+          if (Rollup.siteCollection == "current") {
             SPSite site = new SPSite(siteUrl);
             SPWeb web = site.OpenWeb();
             try {
@@ -52,18 +52,18 @@ namespace AEBlogRollupWebpart {
               Picture.pictureURL = (string)userItem["Picture"];
               User.email = (string)userItem["EMail"];
               // From version 15 on, the item title is taken as the account.
-              if (Host.Owner.SPVersion >= 15) {
+              if (Settings.Owner.SPVersion >= 15) {
                 User.account = userItem.Title;
               } else {
-                User.account = (string)userItem[Settings.accountColumn];
+                User.account = (string)userItem[State.accountColumn];
               }
-              if (Host.Owner.trace) {
-                Host.Owner.debugLog += "<br>UserInfo=" + User.email + "|" + User.account;
+              if (Settings.Owner.trace) {
+                Settings.Owner.debugLog += "<br>UserInfo=" + User.email + "|" + User.account;
               }
             } catch (Exception ex) {
               // Errors are logged and not rethrown, so fields set before the failure keep their
               // values and disposal still runs.
-              Host.Owner.debugLog += "<li><b>User Information List Error</b>:" + ex.Message;
+              Settings.Owner.debugLog += "<li><b>User Information List Error</b>:" + ex.Message;
             }
             web.Dispose();
             site.Dispose();
@@ -71,17 +71,17 @@ namespace AEBlogRollupWebpart {
           }
 
           // user info list of the variation root or of the MySite host
-          bool isVariation = Config.siteCollection.EndsWith("/de-de");
+          bool isVariation = Rollup.siteCollection.EndsWith("/de-de");
           SPSite variationSite = null;
           SPWeb userWeb;
           if (isVariation) {
-            if (Host.Owner.trace) {
-              Host.Owner.debugLog += "<br>Variation found=" + Config.siteCollection;
+            if (Settings.Owner.trace) {
+              Settings.Owner.debugLog += "<br>Variation found=" + Rollup.siteCollection;
             }
-            variationSite = new SPSite(Config.siteCollection.Replace("/de-de", ""));
+            variationSite = new SPSite(Rollup.siteCollection.Replace("/de-de", ""));
             userWeb = variationSite.OpenWeb();
           } else {
-            userWeb = Settings.mySite.OpenWeb();
+            userWeb = State.mySite.OpenWeb();
           }
           // Unlike the "current" branch, a lookup failure here propagates to the caller, after
           // the disposal below.
@@ -89,21 +89,21 @@ namespace AEBlogRollupWebpart {
             SPListItem item = userWeb.SiteUserInfoList.Items.GetItemById(User.userID);
             Picture.pictureURL = (string)item["Picture"];
             User.email = (string)item["EMail"];
-            if (Host.Owner.SPVersion >= 15) {
+            if (Settings.Owner.SPVersion >= 15) {
               User.account = item.Title;
             } else if (isVariation) {
               // Before version 15 the variation site reads the account from the fixed "Konto" column
-              // instead of Settings.accountColumn.
+              // instead of State.accountColumn.
               User.account = (string)item["Konto"];
             } else {
-              User.account = (string)item[Settings.accountColumn];
+              User.account = (string)item[State.accountColumn];
             }
-            if (Host.Owner.trace) {
-              Host.Owner.debugLog += "<br>UserInfo=" + User.email + "|" + User.account;
+            if (Settings.Owner.trace) {
+              Settings.Owner.debugLog += "<br>UserInfo=" + User.email + "|" + User.account;
             }
           } finally {
             userWeb.Dispose();
-            // Only the variation site is opened here; the MySite SPSite belongs to Settings and
+            // Only the variation site is opened here; the MySite SPSite belongs to State and
             // stays open.
             if (isVariation) {
               variationSite.Dispose();
@@ -114,14 +114,14 @@ namespace AEBlogRollupWebpart {
     }
 
     private sealed class RssFileWriter {
-      public RollupContext Settings;
-      public RenderState Host;
+      public RollupContext State;
+      public RenderState Settings;
       public string rssFilename;
 
       public void WriteRssFile() {
         // Creates the file or overwrites an existing one.
         StreamWriter rssWriter = new StreamWriter(rssFilename);
-        rssWriter.WriteLine(Settings.rss);
+        rssWriter.WriteLine(State.rss);
         rssWriter.Flush();
         rssWriter.Close();
       }
