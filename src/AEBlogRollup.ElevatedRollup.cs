@@ -300,8 +300,7 @@ namespace AEBlogRollupWebpart
                                             if (!String.IsNullOrEmpty(Settings.postListname)) { mydst = mydst.Replace("/Posts/", "/" + Settings.postListname + "/"); }
                                             if (!String.IsNullOrEmpty(Settings.blogListname)) { mydst = "Lists/" + Settings.blogListname + "/Post.aspx"; }
                                             if (!String.IsNullOrEmpty(Settings.postBlogPage)) { mydst = mydst.Replace("/ViewPost.aspx", "/" + Settings.postBlogPage + ".aspx"); }
-                                            string parentUrl;
-                                            parentUrl = dvList.ParentWebUrl;
+                                            string parentUrl = dvList.ParentWebUrl;
                                             if (parentUrl == "/") parentUrl = "";
                                             if (siteCollection != "current")
                                             {
@@ -571,8 +570,7 @@ namespace AEBlogRollupWebpart
                                             //RSS efforts
                                             State.rss += "<description><![CDATA[" + bodyText + "]]></description>" + System.Environment.NewLine;
 
-                                            string author;
-                                            author = dr[Settings.author].ToString();
+                                            string author = dr[Settings.author].ToString();
                                             if (owner.trace) { owner.debugLog += "<br>Author=" + author; }
                                             string[] sauth1 = author.Split(';');
                                             int userID = int.Parse(sauth1[0]);
@@ -596,8 +594,7 @@ namespace AEBlogRollupWebpart
                                             Boolean categoryOK = true;
                                             if (Settings.showCategory || State.catPicture)
                                             {
-                                                SPListItem postItem;
-                                                postItem = dvList.Items.GetItemById(int.Parse(nID));
+                                                SPListItem postItem = dvList.Items.GetItemById(int.Parse(nID));
                                                 if (postItem[Settings.categoryField] != null)
                                                 {
                                                     try
@@ -1258,8 +1255,7 @@ namespace AEBlogRollupWebpart
 
                                                 if (!String.IsNullOrEmpty(Settings.extraColumn))
                                                 {
-                                                    string xtraCol;
-                                                    xtraCol = dr[Settings.extraColumn].ToString();
+                                                    string xtraCol = dr[Settings.extraColumn].ToString();
                                                     if (!String.IsNullOrEmpty(xtraCol))
                                                     {
                                                         int xtrPos = xtraCol.IndexOf(";#");

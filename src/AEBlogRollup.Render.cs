@@ -921,7 +921,6 @@ namespace AEBlogRollupWebpart
                             string sortAsc = "False";
                             if(sortField.EndsWith("/desc"))
                             {
-                                sortAsc = "False";
                                 sortField = sortField.Replace("/desc", "");
                             }
                             camlQuery += "<FieldRef Name='" + sortField + "' Ascending='"+sortAsc+"' />";
@@ -1213,7 +1212,7 @@ namespace AEBlogRollupWebpart
                             // hide webpart
                             html += "<script type=\"text/javascript\">\n";
                             html += "function AEHideBlogWebpart() {\n";
-                            html += "  document.getElementById('MSOZoneCell_WebPart" + this.ClientID.ToString() + "').style.display='none';\n";
+                            html += "  document.getElementById('MSOZoneCell_WebPart" + this.ClientID + "').style.display='none';\n";
                             html += "}\n";
                             html += "</script>\n";
                             if (!this.Page.ClientScript.IsStartupScriptRegistered("AEBLHide"))

@@ -551,7 +551,7 @@ namespace AEBlogRollupWebpart
             logging = this.Page.Request.QueryString["AElog"] == "1";
             // Gives each instance its own CSS class. For example, ClientID "ctl00_m_g_1" becomes
             // "AEBRctl00mg1".
-            wpClass = "AEBR" + ClientID.Replace("_", ""); ;
+            wpClass = "AEBR" + ClientID.Replace("_", "");
 
             CssClass = wpClass;
 
