@@ -769,18 +769,18 @@ namespace AEBlogRollupWebpart
                 if (!microblog && !string.IsNullOrEmpty(myConnField))  // Filter by Connection Year/Month
                 {
                     if (trace) debugLog += "<li>Connection Date=";
-                    if (DateTime.TryParse(myConnField, out DateTime dmd))
+                    if (DateTime.TryParse(myConnField, out DateTime connDate))
                     {
                         string spDateFrom = SPUtility.CreateISO8601DateTimeFromSystemDateTime(
                                 Convert.ToDateTime(myConnField));
-                        DateTime mydms = dmd.AddMonths(1);
+                        DateTime nextMonth = connDate.AddMonths(1);
                         string spDateTo = SPUtility.CreateISO8601DateTimeFromSystemDateTime(
-                                Convert.ToDateTime(mydms.ToShortDateString()));
+                                Convert.ToDateTime(nextMonth.ToShortDateString()));
                         if (trace) debugLog += spDateFrom+ " to " + spDateTo;
                         dateRangeFilter = "<And><Geq><FieldRef Name='"+dateField+ "' /><Value Type='DateTime'>" + spDateFrom + "</Value></Geq>";
                         dateRangeFilter += "<Lt><FieldRef Name='" + dateField + "' /><Value Type='DateTime'>" + spDateTo + "</Value></Lt></And>";
-                        myConnDateText = String.Format("{0:MMMM}", dmd);
-                        myConnYearText = String.Format("{0:yyyy}", dmd);
+                        myConnDateText = String.Format("{0:MMMM}", connDate);
+                        myConnYearText = String.Format("{0:yyyy}", connDate);
                         usesConnectedDateFilter = true;
                     }
                 }

@@ -771,15 +771,15 @@ namespace AEBlogRollupWebpart
             // case-sensitively and rejects with an exception when unknown.
             if (HttpContext.Current.Request.QueryString["style"] != null)
             {
-                string srqf = HttpContext.Current.Request.QueryString["style"];
+                string styleQuery = HttpContext.Current.Request.QueryString["style"];
                 int i = 0;
-                if (Int32.TryParse(srqf, out i))
+                if (Int32.TryParse(styleQuery, out i))
                 {
                     style = (LayoutFormats)i;
                 }
                 else
                 {
-                    style = (LayoutFormats)Enum.Parse(typeof(LayoutFormats), srqf);
+                    style = (LayoutFormats)Enum.Parse(typeof(LayoutFormats), styleQuery);
                 }
             }
 
